@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using ClosedXML.Excel;
-using DallaTec.Models;
 
 namespace DallaTec.Data;
 

@@ -2,8 +2,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using Microsoft.Data.Sqlite;
-using DallaTec.Compute;
-using DallaTec.Services;
 
 namespace DallaTec.Data;
 

@@ -180,7 +180,7 @@ public static class AutoReplyService
         {
             if (string.IsNullOrWhiteSpace(text)) return;
             // 自闭环抑制：忽略本机播报被识别回来的弹幕。
-            if (DallaTec.Services.ActiveDanmuService.IsSelfEcho(text)) return;
+            if (ActiveDanmuService.IsSelfEcho(text)) return;
             if (string.IsNullOrWhiteSpace(channel)) channel = "default";
             if (!Enabled) return;
             if (!LooksLikeQuestion(text) && !IsStoreFact(text))

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using DallaTec.Services;
 
 namespace DallaTec.Data;
 

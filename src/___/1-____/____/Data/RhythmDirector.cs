@@ -1,7 +1,6 @@
 using System.Data.Common;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using DallaTec.Services;
 
 namespace DallaTec.Data
 {
