@@ -254,7 +254,7 @@ public static partial class StudioServer
             };
             ControlQueue.Enqueue(item);
             PruneControlQueue();
-            return new { ok = true, kind = "pad", id = "", channel = mdev, device = dev, track = "interact", delivered = LivePhones(), matched = rk != ResolveKind.Miss };
+            return new { ok = true, kind = "pad", id = "", channel = mdev, device = dev, track = "interact", delivered = LivePhones(), matched = rk != ResolveKind.Miss, phones = LivePhones(), hit = rk != ResolveKind.Miss };
         }
         catch (Exception ex) { return new { ok = false, error = ex.Message }; }
     }
@@ -310,7 +310,7 @@ public static partial class StudioServer
             };
             ControlQueue.Enqueue(item);
             PruneControlQueue();
-            return new { ok = true, id, url, channel = mdev, device = dev, track = (track ?? "").Trim(), visual = (visual ?? "").Trim(), delivered = LivePhones(), matched = rk != ResolveKind.Miss };
+            return new { ok = true, id, url, channel = mdev, device = dev, track = (track ?? "").Trim(), visual = (visual ?? "").Trim(), delivered = LivePhones(), matched = rk != ResolveKind.Miss, phones = LivePhones(), hit = rk != ResolveKind.Miss };
         }
         catch (Exception ex) { return new { ok = false, error = ex.Message }; }
     }

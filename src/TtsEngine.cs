@@ -13,7 +13,7 @@ public static class TtsEngine
     static long _cloneSkips, _cloneProbes;
     static DateTime _cloneLastOk = DateTime.MinValue;
     static string _cloneLastErr = "";
-    public static string CloneUrl { get; set; } = "https://tts-relay.example/api/compute/relay";
+    public static string CloneUrl { get; set; } = (WorkspaceService.GetSetting("tts_relay_base", "") ?? "").Trim().TrimEnd('/') is { Length: > 0 } tr ? tr : "https://tts-relay.example/api/compute/relay";   // 设置 tts_relay_base 可改默认引擎地址
     public static string CloneSpk { get; set; } = "";
     public static double CloneTargetCpm { get; set; } = 305;
     public static double ClonePauseScale { get; set; } = 0.8;

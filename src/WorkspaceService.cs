@@ -109,9 +109,10 @@ public static class WorkspaceService
             using (var zip = ZipFile.Open(destZip, ZipArchiveMode.Create))
             {
                 AddToZip(zip, AppDb.DbPath, "data/zalmetix.db");
-                foreach (var f in SafeFiles(AudioDir)) AddToZip(zip, f, "audio/" + Path.GetFileName(f));
-                foreach (var f in SafeFiles(CloneDir)) AddToZip(zip, f, "clone_samples/" + Path.GetFileName(f));
-                foreach (var f in SafeFiles(BrowserDir)) AddToZip(zip, f, "browser/" + Path.GetFileName(f));
+                // 保留子目录（audio/rec、audio/edited…），否则同名文件在包里重复、恢复后相对路径也对不上
+                foreach (var f in SafeFiles(AudioDir)) AddToZip(zip, f, "audio/" + Path.GetRelativePath(AudioDir, f).Replace('\\', '/'));
+                foreach (var f in SafeFiles(CloneDir)) AddToZip(zip, f, "clone_samples/" + Path.GetRelativePath(CloneDir, f).Replace('\\', '/'));
+                foreach (var f in SafeFiles(BrowserDir)) AddToZip(zip, f, "browser/" + Path.GetRelativePath(BrowserDir, f).Replace('\\', '/'));
                 foreach (var jf in new[] { "clone.json", "platforms.json" })
                 {
                     var p = Path.Combine(AppDb.DataDir, jf);

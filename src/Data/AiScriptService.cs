@@ -194,7 +194,7 @@ public static partial class AiScriptService
         {
             var json = System.Text.Json.JsonSerializer.Serialize(payload);
             // lane 只通过 relay 中转，不直连 NAS
-            var relay = "https://live.example/api/compute/relay".TrimEnd('/');
+            var relay = WorkspaceService.GetSetting("script_relay_base", "https://live.example/api/compute/relay").Trim().TrimEnd('/');
 
             using var req = new HttpRequestMessage(HttpMethod.Post, $"{relay}/script/generate");
             req.Content = new StringContent(json, Encoding.UTF8, "application/json");
@@ -322,7 +322,8 @@ public static partial class AiScriptService
         if (!string.IsNullOrWhiteSpace(role)) q.Add("role=" + Uri.EscapeDataString(role));
         if (!string.IsNullOrWhiteSpace(voice)) q.Add("voice=" + Uri.EscapeDataString(voice));
         if (!string.IsNullOrWhiteSpace(version)) q.Add("version=" + Uri.EscapeDataString(version));
-        var path = $"https://live.example/api/compute/script/product?{string.Join("&", q)}";
+        // 成品稿不走 /relay 这一段：默认地址去掉末尾 /relay
+        var path = $"{Regex.Replace(WorkspaceService.GetSetting("script_relay_base", "https://live.example/api/compute/relay").Trim().TrimEnd('/'), "/relay$", "")}/script/product?{string.Join("&", q)}";
 
         try
         {
@@ -629,7 +630,7 @@ public static partial class AiScriptService
             };
             var json = JsonSerializer.Serialize(payload);
             using var req = new HttpRequestMessage(HttpMethod.Post,
-                "https://live.example/api/compute/relay/script/reference");
+                WorkspaceService.GetSetting("script_relay_base", "https://live.example/api/compute/relay").Trim().TrimEnd('/') + "/script/reference");
             req.Content = new StringContent(json, Encoding.UTF8, "application/json");
             using var relayClient = RelayHttp.Create(TimeSpan.FromSeconds(45));
             using var resp = relayClient.SendAsync(req).GetAwaiter().GetResult();
@@ -689,7 +690,7 @@ public static partial class AiScriptService
             if (!string.IsNullOrWhiteSpace(version)) q.Add("version=" + Uri.EscapeDataString(version));
             if (!string.IsNullOrWhiteSpace(industry)) q.Add("industry=" + Uri.EscapeDataString(industry));
             if (!string.IsNullOrWhiteSpace(store)) q.Add("store=" + Uri.EscapeDataString(store));
-            var url = $"https://live.example/api/compute/relay/script/reference?{string.Join("&", q)}";
+            var url = $"{WorkspaceService.GetSetting("script_relay_base", "https://live.example/api/compute/relay").Trim().TrimEnd('/')}/script/reference?{string.Join("&", q)}";
             using var req = new HttpRequestMessage(HttpMethod.Get, url);
             using var relayClient = RelayHttp.Create(TimeSpan.FromSeconds(30));
             using var resp = relayClient.SendAsync(req).GetAwaiter().GetResult();
@@ -1824,7 +1825,7 @@ public static partial class AiScriptService
 
     // 核心 HTTP 调用（OpenAI 兼容）。
     public static async Task<string> ChatAsync(string sys, string user, double temperature = 0.9, int? maxTokens = null,
-        string? model = null, string? keyOverride = null, bool useCache = true)
+        string? model = null, string? keyOverride = null, bool useCache = true, bool logLlm = false)
     {
         var useModel = string.IsNullOrWhiteSpace(model) ? GetModel() : model!.Trim();
         var cacheKey = AiGenSpeed.Key(useModel, temperature, maxTokens, sys, user);
@@ -1889,12 +1890,101 @@ public static partial class AiScriptService
                     {
                         var result = c.GetString() ?? "";
                         AiGenSpeed.CachePut(cacheKey, result);
+                        if (logLlm) LogService.Info("[LLM] 提示 " + Truncate(user, 300) + " → 回复 " + Truncate(result, 300));
                         return result;
                     }
                 }
                 if (root.TryGetProperty("error", out var err))
                     throw new Exception("DeepSeek 返回错误: " + Truncate(err.ToString(), 200));
                 return "";
+            }
+        }
+        throw last ?? new Exception("DeepSeek 请求失败：重试后仍未成功");
+    }
+
+    // 流式调用（OpenAI 兼容 SSE）：设置、缓存、重试同 ChatAsync；onPartial 收到的是累计全文。
+    public static async Task<string> ChatStreamAsync(string sys, string user, double temperature, int? maxTokens,
+        Action<string>? onPartial, string? model = null)
+    {
+        var useModel = string.IsNullOrWhiteSpace(model) ? GetModel() : model!.Trim();
+        var cacheKey = AiGenSpeed.Key(useModel, temperature, maxTokens, sys, user);
+        if (AiGenSpeed.CacheGet(cacheKey, out var hit)) { onPartial?.Invoke(hit); return hit; }
+
+        var payload = new Dictionary<string, object?>
+        {
+            ["model"] = useModel,
+            ["temperature"] = temperature,
+            ["stream"] = true,
+            ["messages"] = new object[] {
+                new { role = "system", content = sys },
+                new { role = "user", content = user }
+            }
+        };
+        if (maxTokens.HasValue) payload["max_tokens"] = maxTokens.Value;
+        var json = JsonSerializer.Serialize(payload);
+        Exception? last = null;
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        for (var attempt = 1; attempt <= 3; attempt++)
+        {
+            using var req = new HttpRequestMessage(HttpMethod.Post, GetBaseUrl() + "/chat/completions");
+            req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + GetKey());
+            req.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            HttpResponseMessage resp;
+            try { resp = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead); }
+            catch (Exception ex) when (IsTransientNetworkError(ex) && attempt < 3)
+            {
+                last = ex;
+                await AiBackoffAsync(attempt);
+                continue;
+            }
+            using (resp)
+            {
+                if (!resp.IsSuccessStatusCode)
+                {
+                    var msg = "DeepSeek 请求失败 (" + (int)resp.StatusCode + "): " + Truncate(await resp.Content.ReadAsStringAsync(), 200);
+                    if (IsTransientHttpStatus((int)resp.StatusCode) && attempt < 3)
+                    {
+                        last = new Exception(msg);
+                        await AiBackoffAsync(attempt);
+                        continue;
+                    }
+                    throw new Exception(msg);
+                }
+                var sb = new StringBuilder();
+                var raw = new StringBuilder();   // 服务端不支持流式时按普通 JSON 回包解析
+                bool sse = false;
+                using var reader = new StreamReader(await resp.Content.ReadAsStreamAsync(), Encoding.UTF8);
+                string? line;
+                while ((line = await reader.ReadLineAsync()) != null)
+                {
+                    if (!line.StartsWith("data:")) { if (!sse) raw.AppendLine(line); continue; }
+                    sse = true;
+                    var data = line.Substring(5).Trim();
+                    if (data == "[DONE]") break;
+                    if (data.Length == 0) continue;
+                    using var doc = JsonDocument.Parse(data);
+                    var root = doc.RootElement;
+                    if (root.TryGetProperty("error", out var err)) throw new Exception("DeepSeek 返回错误: " + Truncate(err.ToString(), 200));
+                    if (root.TryGetProperty("choices", out var ch) && ch.ValueKind == JsonValueKind.Array && ch.GetArrayLength() > 0
+                        && ch[0].TryGetProperty("delta", out var delta) && delta.TryGetProperty("content", out var piece)
+                        && piece.ValueKind == JsonValueKind.String && piece.GetString() is { Length: > 0 } ps)
+                    {
+                        sb.Append(ps);
+                        onPartial?.Invoke(sb.ToString());
+                    }
+                }
+                if (!sse && raw.Length > 0)
+                {
+                    using var doc = JsonDocument.Parse(raw.ToString());
+                    if (doc.RootElement.TryGetProperty("choices", out var ch) && ch.ValueKind == JsonValueKind.Array && ch.GetArrayLength() > 0
+                        && ch[0].TryGetProperty("message", out var m) && m.TryGetProperty("content", out var c))
+                    { sb.Append(c.GetString() ?? ""); onPartial?.Invoke(sb.ToString()); }
+                }
+                var result = sb.ToString();
+                Trace?.Invoke("stream model=" + useModel + " sys=" + sys.Length + " user=" + user.Length
+                    + " max=" + (maxTokens?.ToString() ?? "-") + " sec=" + sw.Elapsed.TotalSeconds.ToString("F1") + " out=" + result.Length);
+                if (result.Length > 0) AiGenSpeed.CachePut(cacheKey, result);
+                return result;
             }
         }
         throw last ?? new Exception("DeepSeek 请求失败：重试后仍未成功");

@@ -108,8 +108,8 @@ public static class LiveReplyService
                     {
                         // 视角卡：按问题选一张，随音频一起推。
                         var cue = Data.VisualCueService.ForQuestion(text, channel ?? "");
-                        var pushed = StudioServer.PushAudioFile(outPath, channel ?? "", device ?? "",
-                            source: "interact", nickname: callName, question: text, cue: cue);
+                        dynamic pushed = StudioServer.PushAudioFile(outPath, channel ?? "", device ?? "",
+                            track: "interact", nick: callName, question: text, visual: cue);
                         if (pushed?.ok == true && pushed?.hit != false)
                         {
                             MarkRealtime("弹幕秒答", nameComposed ? $"{callName}·{qaReply}" : qaReply);
@@ -145,7 +145,7 @@ public static class LiveReplyService
         }
         else
         {
-            Data.AiScriptService.AiReply raw;
+            Data.AiReply raw;
             try
             {
                 raw = await Data.AiScriptService.ChatOnce(text, nick ?? "", channel ?? "");
@@ -193,7 +193,7 @@ public static class LiveReplyService
                 // 视角卡：和句子同一条 cue 判，随音频推下去。
                 var cue = Data.VisualCueService.ForQuestion(text, channel ?? "");
                 push = StudioServer.PushAudioFile(file, channel ?? "", device ?? "",
-                    source: "interact", nickname: callName, question: text, cue: cue);
+                    track: "interact", nick: callName, question: text, visual: cue);
                 if (push?.ok != true)
                     return new { ok = false, error = (string?)push?.error ?? "推送失败", text, reply };
                 if (push?.hit == false)
@@ -257,8 +257,8 @@ public static class LiveReplyService
                 string cue = string.IsNullOrWhiteSpace(question)
                     ? "" : Data.VisualCueService.ForQuestion(question, channel ?? "");
                 push = StudioServer.PushAudioFile(file, channel ?? "", device ?? "",
-                    source: string.IsNullOrWhiteSpace(track) ? "product" : track.Trim(),
-                    nickname: nick, question: question, cue: cue);
+                    track: string.IsNullOrWhiteSpace(track) ? "product" : track.Trim(),
+                    nick: nick, question: question, visual: cue);
                 if (push?.ok != true) return new { ok = false, error = (string?)push?.error ?? "推送失败", textLen = text.Length };
             }
             MarkRealtime("话术出声", text);

@@ -204,8 +204,7 @@ public static partial class StudioServer
 
     private static bool ReadLiveOn()
     {
-        try { return (WorkspaceService.GetSetting("db_live_on", "") ?? "").Trim() == "1"; }
-        catch { return false; }
+        return LiveOn;
     }
 
     static object SnapshotQa()
@@ -446,7 +445,7 @@ public static partial class StudioServer
             var json = JsonSerializer.Deserialize<JsonElement>(body is { Length: > 0 } ? Encoding.UTF8.GetString(body) : "{}");
             var id = json.TryGetProperty("id", out var v) && v.ValueKind == JsonValueKind.String ? (v.GetString() ?? "") : "";
             if (id.Length == 0) return new { ok = false, message = "id 为空" };
-            Enqueue("play", id);
+            NotifyPlay(id);
             // 顺手下这一手的「口播主题」—— 否则节奏队列里的 expect 可能还留着上一轮的主题。
             // 没带就不动，免得旧手机误伤。
             var theme = Str(json, "theme");
@@ -471,9 +470,7 @@ public static partial class StudioServer
         return Str(json, "channel");
     }
 
-    private static string Str(JsonElement json, string name)
-        => json.ValueKind == JsonValueKind.Object && json.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
-            ? (v.GetString() ?? "") : "";
+    private static string Str(JsonElement json, string name) => JsStr(json, name);
 
     /// <summary>
     /// 手机节奏上行。PC 这边的 RhythmDirector 是节奏的唯一定拍者 ——

@@ -121,7 +121,7 @@ namespace DallaTec.Data
         private static List<string> ProbeUrls()
         {
             var list = new List<string>();
-            var hub = "http://hub.example/";
+            var hub = (WorkspaceService.GetSetting("netgate_hub_url", "") ?? "").Trim() is { Length: > 0 } nh ? nh : "http://hub.example/";   // 设置 netgate_hub_url 可改兜底探针
             try { Push(Origin(FrameworkService.Url)); } catch { }
             try { Push(Origin(WbLicense.Cloud())); } catch { }
             Push(hub);                                                        // 兜底：算力中枢

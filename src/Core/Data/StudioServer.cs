@@ -346,13 +346,13 @@ public static partial class StudioServer
 
     static string JsStr(System.Text.Json.JsonElement e, string k)
     {
-        if (!e.TryGetProperty(k, out var v) || v.ValueKind != System.Text.Json.JsonValueKind.String) return "";
+        if (e.ValueKind != System.Text.Json.JsonValueKind.Object || !e.TryGetProperty(k, out var v) || v.ValueKind != System.Text.Json.JsonValueKind.String) return "";
         return v.GetString() ?? "";
     }
 
     static long JsLong(System.Text.Json.JsonElement e, string k)
     {
-        if (!e.TryGetProperty(k, out var v)) return 0;
+        if (e.ValueKind != System.Text.Json.JsonValueKind.Object || !e.TryGetProperty(k, out var v)) return 0;
         return JsLong(v);
     }
 

@@ -181,6 +181,64 @@ CREATE TABLE IF NOT EXISTS metric_samples (
   raw_json TEXT DEFAULT '',
   UNIQUE(channel, minute)
 );
+CREATE TABLE IF NOT EXISTS tts_tasks (
+  id INTEGER PRIMARY KEY AUTOINCREMENT,
+  kind TEXT DEFAULT '',
+  category_id INTEGER DEFAULT 0,
+  role TEXT DEFAULT '',
+  state TEXT DEFAULT 'running',
+  created_at TEXT DEFAULT (datetime('now','localtime')),
+  finished_at TEXT DEFAULT ''
+);
+CREATE TABLE IF NOT EXISTS tts_drafts (
+  id INTEGER PRIMARY KEY AUTOINCREMENT,
+  task_id INTEGER DEFAULT 0,
+  script_id INTEGER NOT NULL,
+  role TEXT DEFAULT '',
+  path TEXT DEFAULT '',
+  is_current INTEGER DEFAULT 0,
+  created_at TEXT DEFAULT (datetime('now','localtime'))
+);
+CREATE TABLE IF NOT EXISTS audit_groups (
+  id INTEGER PRIMARY KEY AUTOINCREMENT,
+  name TEXT NOT NULL,
+  category_id INTEGER DEFAULT 0,
+  product TEXT DEFAULT '',
+  created_at TEXT DEFAULT (datetime('now','localtime'))
+);
+CREATE TABLE IF NOT EXISTS audit_drafts (
+  id INTEGER PRIMARY KEY AUTOINCREMENT,
+  group_id INTEGER NOT NULL,
+  text TEXT DEFAULT '',
+  status TEXT DEFAULT 'pending',
+  audio_path TEXT DEFAULT '',
+  voice_ok INTEGER DEFAULT 0,
+  script_id INTEGER DEFAULT 0,
+  note TEXT DEFAULT '',
+  created_at TEXT DEFAULT (datetime('now','localtime')),
+  updated_at TEXT DEFAULT ''
+);
+CREATE TABLE IF NOT EXISTS metric_targets (
+  id INTEGER PRIMARY KEY AUTOINCREMENT,
+  channel TEXT DEFAULT '',
+  slot TEXT DEFAULT '',
+  metric TEXT NOT NULL,
+  target REAL DEFAULT 0,
+  source TEXT DEFAULT 'manual',
+  created_at TEXT DEFAULT (datetime('now','localtime')),
+  UNIQUE(channel, slot, metric)
+);
+CREATE TABLE IF NOT EXISTS pack_jobs (
+  id INTEGER PRIMARY KEY AUTOINCREMENT,
+  pack_id TEXT DEFAULT '',
+  version INTEGER DEFAULT 0,
+  target TEXT DEFAULT '',
+  state TEXT DEFAULT 'queued',
+  count INTEGER DEFAULT 0,
+  error TEXT DEFAULT '',
+  created_at TEXT DEFAULT (datetime('now','localtime')),
+  finished_at TEXT DEFAULT ''
+);
 ";
             cmd.ExecuteNonQuery();
         }

@@ -420,8 +420,8 @@ public class DataService
             // —— 全景体检 ——
             case "PanoramaRun": return new { ok = true, data = PanoramaService.Run() };
             // —— 本地框架快照 ——
-            case "FrameworkSnapshot": return new { ok = true, data = FrameworkService.Snapshot() };
-            case "FrameworkSelfcheck": return new { ok = true, data = FrameworkService.Snapshot() };
+            case "FrameworkSnapshot": return new { ok = true, data = FrameworkService.Status() };
+            case "FrameworkSelfcheck": return new { ok = true, data = FrameworkService.Status() };
             // —— AI 配置 ——
             case "AiTest": return AiScriptService.TestAsync("").GetAwaiter().GetResult();
             case "WorkspaceAiReply": return AiScriptService.ChatOnce(GetString(args, "q", ""), GetString(args, "nick", ""), "").GetAwaiter().GetResult();

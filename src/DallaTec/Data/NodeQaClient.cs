@@ -48,7 +48,7 @@ public static class NodeQaClient
     /// 非调试时走中继；调试时用配置的节点地址，没配、是回环或与最佳节点同主机时换成最佳节点。
     public static string BaseUrl()
     {
-        if (!ComputePeers.HqDebug) return "https://live.relay-host.example/api/compute/relay";
+        if (!ComputePeers.HqDebug) return S("qa_relay_base", "") is { Length: > 0 } qr ? qr.TrimEnd('/') : "https://live.relay-host.example/api/compute/relay";   // 设置 qa_relay_base 可改问答中转
         var url = S("qa_node_url", "");
         var dev = "";
         try { dev = ComputePeers.BestNodeUrl(); } catch { }

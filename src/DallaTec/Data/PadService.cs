@@ -121,7 +121,7 @@ namespace DallaTec.Data
                         {
                             try { if (File.Exists(outPath) && new FileInfo(outPath).Length == 0) File.Delete(outPath); } catch { }
                             var syn = await TtsEngine.SynthesizeAsync(Lines[i], outPath,
-                                mode: "clone", spk: spk, builtin: TtsEngine.BuiltinVoiceForRole("host"));
+                                voice: "clone", cloneSpk: spk, fallbackVoice: TtsEngine.BuiltinVoiceForRole("host"));
                             if (!string.IsNullOrEmpty(syn) && File.Exists(syn) && new FileInfo(syn).Length > 1024) got = syn;
                             else err = $"第 {i + 1} 条合成失败";
                         }
@@ -264,6 +264,34 @@ namespace DallaTec.Data
                     phones = pushed.phones };
             }
             catch (Exception ex) { _lastErr = ex.Message; return new { ok = false, error = ex.Message }; }
+        }
+
+        /// <summary>把垫音层发布到目标手机：垫音池 + 氛围池逐条经控制队列下发（pad 轨，手机收下备用）；
+        /// autoplay 时再立刻垫一条（同 Say）。两池都空时 autoplay 退回让手机插中控话术。</summary>
+        public static object PublishOrchestration(string channel, string device, string reason, bool autoplay)
+        {
+            ReloadPool();
+            ReloadAmbience();
+            List<string> files;
+            lock (Locker) files = _files.Concat(_amb).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            if (files.Count == 0)
+                return autoplay ? SayViaPhone(channel, device, reason) : new { ok = false, error = "垫音池和氛围池都是空的，先建池", reason };
+            int count = 0;
+            string ch = "";
+            object? phones = null;
+            try
+            {
+                foreach (var f in files)
+                {
+                    dynamic r = StudioServer.PushAudioFile(f, channel ?? "", device ?? "", IdPrefix, "pad", "", "", "", 0);
+                    if (r.ok != true) { _lastErr = (string)(r.error ?? "推送失败"); return new { ok = false, error = _lastErr, count, reason }; }
+                    count++; ch = (string)r.channel; phones = r.phones;
+                }
+            }
+            catch (Exception ex) { _lastErr = ex.Message; return new { ok = false, error = ex.Message, count, reason }; }
+            LogService.Info($"[抢答垫音] {reason} · 发布 {count} 条到 {(ch.Length > 0 ? ch : (device ?? ""))}{(autoplay ? "，并立刻垫一条" : "")}");
+            return new { ok = true, channel = ch, phones, count, pool = PoolCount, ambience = AmbPoolCount, reason, autoplay,
+                played = autoplay ? Say(channel ?? "", device ?? "", reason) : null };
         }
 
         public static Task<object> SayAsync(string channel, string device, string reason) =>

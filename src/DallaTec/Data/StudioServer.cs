@@ -347,7 +347,7 @@ public static partial class StudioServer
         {
             ok = true,
             exe = PlayerExe(),
-            dataDir = PlayerService.Root,
+            dataDir = PlayerRootSafe(),
             playerRunning = playerRunningCount,   // 常规播放器存活数
             channelPlayerRunning,   // 7105-7108 里存活的端口
             procs,

@@ -21,7 +21,7 @@ namespace DallaTec.Data
         private static readonly HttpClient Probe = RelayHttp.Create(TimeSpan.FromSeconds(3));
         private static readonly HttpClient Http = RelayHttp.Create(TimeSpan.FromMinutes(3));
 
-        private const string DefNode = "https://live.relay-hq.example/api/compute/relay";
+        private static string DefNode => (WorkspaceService.GetSetting("voice_pool_relay", "") ?? "").Trim().TrimEnd('/') is { Length: > 0 } vr ? vr : "https://live.relay-hq.example/api/compute/relay";   // 设置 voice_pool_relay 可改音色池中转
 
         /// <summary>上传上限：60MB。客户端先拦一次，省一条大上行。</summary>
         public const int MaxUploadBytes = 62914560; // 60MB

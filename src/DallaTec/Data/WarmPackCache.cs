@@ -838,7 +838,7 @@ public static class WarmPackCache
         return http;
     }
 
-    private static string ResolveNasBase(string? baseUrlOverride, out string source)
+    internal static string ResolveNasBase(string? baseUrlOverride, out string source)
     {
         if (!string.IsNullOrWhiteSpace(baseUrlOverride))
         {
@@ -946,7 +946,7 @@ public static class WarmPackCache
         catch { return ""; }
     }
 
-    private static void ApplyAuth(HttpRequestMessage req)
+    internal static void ApplyAuth(HttpRequestMessage req)
     {
         var token = SettingAny("nas_token", "nas_bearer", "pack_token", "audio_token");
         if (token.Length > 0)

@@ -48,7 +48,7 @@ namespace DallaTec.Data
         private static LongformSpec _longform;
 
         // 状态（给数据源页 / 自检 用）
-        public static string Url { get; private set; } = DefaultUrl;
+        public static string Url => WorkspaceService.GetSetting("framework_url", DefaultUrl);   // 设置 framework_url 可改地址
         public static string Version { get; private set; } = "";
         public static string Updated { get; private set; } = "";
         public static string Source { get; private set; } = "none";     // 云端 / 本地缓存 / 本地文件

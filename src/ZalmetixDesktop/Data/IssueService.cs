@@ -263,7 +263,7 @@ public static class IssueService
         return m.Groups[1].Value.Trim();
     }
 
-    static string StageOf(string catName)
+    internal static string StageOf(string catName)
     {
         if (catName.Contains("讲解") || catName.Contains("链接")) return "讲解";
         if (catName.Contains("逼单")) return "逼单";

@@ -311,6 +311,6 @@ namespace DallaTec.Data
             return false;
         }
         static void Note(string msg) { lock (_lk) _lastNote = msg; GateLog("[update] " + msg); }
-        static void GateLog(string msg) { try { DallaTec.App.GateLog(msg); } catch { } }
+        static void GateLog(string msg) { try { Write(msg); } catch { } [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] static void Write(string m) => DallaTec.App.GateLog(m); }   // App 是 WPF 类型：单独成方法，没有 WPF 时在 try 里失败
     }
 }

@@ -155,7 +155,7 @@ public static partial class StudioServer
                    {
                        var styleLines = AiScriptService.StyleLinesOf(product);
                        if (styleLines.Count > 0)
-                           ps = styleLines.Select(t => new OfficialScriptLine("", t)).ToList();
+                           ps = styleLines.Select(t => new OfficialScriptLine { text = t }).ToList();
                    }
                    // 话术库为空时的最后兜底：按当前商品抽本地官方话术
                    if (ps.Count == 0 && psFirst.Count == 0)
@@ -465,7 +465,7 @@ public static partial class StudioServer
            object r;
            try
            {
-               var err = UpdateService.ApplyAsync().GetAwaiter().GetResult();
+               var err = UpdateService.ApplyAsync(null, CancellationToken.None).GetAwaiter().GetResult();
                r = new { ok = err == "", error = err };
                if (err == "")
                {

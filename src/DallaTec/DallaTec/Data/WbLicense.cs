@@ -31,7 +31,7 @@ namespace DallaTec.Data
     public static class WbLicense
     {
         public const string DefaultCloud = "https://live.example";
-        public const string FallbackCloud = "http://fallback.example:3000";
+        public static string FallbackCloud => (WorkspaceService.GetSetting("wb_fallback_server", "") ?? "").Trim().TrimEnd('/') is { Length: > 0 } fb ? fb : "http://fallback.example:3000";   // 设置 wb_fallback_server 可改备用线路
 
         // 本机绑定的授权设置键
         private const string K_USER = "wb_user";
@@ -432,7 +432,7 @@ namespace DallaTec.Data
             {
                 var w2 = PostOne(FallbackCloud, path, body, out var transport2);
                 if (w2.Ok) return w2;
-                w2.Error = w2.Error + "；备用线路 http://fallback.example:3000 也不通：" + w.Error;
+                w2.Error = w2.Error + "；备用线路 " + FallbackCloud + " 也不通：" + w.Error;
                 return w2;
             }
             return w;

@@ -32,8 +32,8 @@ public static class ComputePeers
     /// <summary>心跳 ttl：超过这个秒数没再报，页面上把这台标成「失联 X 秒」。</summary>
     public const int StaleSec = 90;
     private const int MaxPeers = 64;
-    public const string RelayBase = "https://relay.example/api/compute/relay";
-    private const string DefEngine = "https://relay.example/api/compute/relay";
+    public static string RelayBase => (WorkspaceService.GetSetting("compute_relay_base", "") ?? "").Trim().TrimEnd('/') is { Length: > 0 } rb ? rb : "https://relay.example/api/compute/relay";   // 设置 compute_relay_base 可改中转地址
+    private static string DefEngine => RelayBase;
     public const string ScriptBase = "https://relay.example/api/compute/script";
     public const int LanesPerNodeDefault = 2;
     public const int LanesPerNodeMax = 3;
@@ -139,7 +139,7 @@ public static class ComputePeers
         try
         {
             var uri = new Uri((url ?? "").Trim());
-            return uri.Host.Equals("relay.example", StringComparison.OrdinalIgnoreCase)
+            return uri.Host.Equals(new Uri(RelayBase).Host, StringComparison.OrdinalIgnoreCase)
                 && uri.AbsolutePath.TrimEnd('/').StartsWith("/api/compute/relay",
                     StringComparison.OrdinalIgnoreCase);
         }

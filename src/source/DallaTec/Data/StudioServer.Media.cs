@@ -203,7 +203,7 @@ public static partial class StudioServer
             {
                 try
                 {
-                    applied = MediaProduct(JsonSerializer.SerializeToUtf8Bytes(new { channel = ch, producer = poolRoot }));
+                    applied = MediaProduct(JsonSerializer.SerializeToUtf8Bytes(new { channel = ch, root = poolRoot, productId = product }));
                 }
                 catch (Exception ey) { applied = new { ok = false, error = "落盘成功，但挂到播放器失败：" + ey.Message }; }
             }

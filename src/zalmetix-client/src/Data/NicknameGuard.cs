@@ -326,7 +326,7 @@ namespace DallaTec.Data
         /// <summary>放进提示词用的昵称。
         /// 能点名才给可读段，不能点名留空（模型据此不写昵称）；
         /// 全数字昵称给末尾 3 位、一位一个空格。</summary>
-        public static string ForPrompt(string nick, IList<string> banned)
+        public static string ForPrompt(string nick, IList<string>? banned = null)
         {
             if (!Callable(nick, banned, out _)) return "";
             if (IsAllDigits(nick))

@@ -63,9 +63,10 @@ namespace DallaTec.Data
             _categoryId = categoryId; _total = 0; _done = 0; _currentName = "";
             _source = string.IsNullOrWhiteSpace(AiScriptService.GetKey()) ? "未授权" : "DeepSeek";
             _role = role ?? "";
-            Task.Run(() => RunAsync(categoryId));
+            long tid = BeginTask("one", categoryId);
+            Task.Run(() => { TaskLocal.Value = tid; return RunAsync(categoryId); });
             LogService.Info($"批量合成开始：分类 {categoryId}，角色 {(_role.Length > 0 ? _role : "默认")}");
-            return new { ok = true };
+            return new { ok = true, taskId = tid };
         }
 
         /// <summary>当前进度。</summary>
@@ -130,6 +131,7 @@ namespace DallaTec.Data
                 var qcSession = TtsQuality.BeginBatch("cat-" + categoryId);
                 foreach (var item in work)
                 {
+                    if (!await GateAsync()) break;
                     _currentName = item.name;
                     long scriptId;
                     if (item.id != null) scriptId = item.id.Value;
@@ -154,6 +156,7 @@ namespace DallaTec.Data
                     {
                         string finalPath = CommitQcAudio(qc.Path, scriptId, audioDir);
                         SaveAudioPath(scriptId, finalPath);
+                        RecordTake(scriptId, finalPath, _role, true);
                         TtsQuality.AddToBatch(qcSession, BatchItemOf(scriptId, item.name, item.text, qc.SpokenText, spk, qc));
                     }
                     else
@@ -182,7 +185,7 @@ namespace DallaTec.Data
             catch (Exception ex) { LogService.Error($"批量合成异常：{ex.Message}"); }
             finally
             {
-                ReleaseSlot(slot);
+                ReleaseSlot(slot); EndTask();
                 lock (Locker) { _running = false; }
                 TtsEngine.BulkFast = false;
                 TtsEngine.BulkNoFallback = false;
@@ -200,9 +203,10 @@ namespace DallaTec.Data
             _role = role ?? ""; _source = string.IsNullOrWhiteSpace(AiScriptService.GetKey()) ? "未授权" : "DeepSeek";
             _allIndex = 0; _allCount = 0; _allDone = 0; _allCatName = "";
             _done = 0; _total = 0; _currentName = "";
-            Task.Run(() => RunAllAsync(per, force));
+            long tid = BeginTask("all", 0);
+            Task.Run(() => { TaskLocal.Value = tid; return RunAllAsync(per, force); });
             LogService.Info($"{(force ? "一键重合成（强制）" : "一键灌满")}开始：每个子分类 {per} 条，角色 {(_role.Length > 0 ? _role : "默认")}");
-            return new { ok = true };
+            return new { ok = true, taskId = tid };
         }
 
         private static async Task RunAllAsync(int per, bool force = false)
@@ -222,6 +226,7 @@ namespace DallaTec.Data
                 _allCount = cats.Count; _allIndex = 0;
                 foreach (var c in cats)
                 {
+                    if (!await GateAsync()) break;
                     _allIndex++; _allCatName = c.name; _categoryId = c.id; _done = 0; _total = 0; _currentName = "";
                     LogService.Info($"一键灌满 [{_allIndex}/{_allCount}] {c.name}");
                     int made = await FillOneAsync(c.id, per, force);
@@ -231,7 +236,7 @@ namespace DallaTec.Data
             catch (Exception ex) { LogService.Error($"一键灌满异常：{ex.Message}"); }
             finally
             {
-                ReleaseSlot(slot);
+                ReleaseSlot(slot); EndTask();
                 lock (Locker) { _running = false; }
                 _mode = "one";
                 TtsEngine.BulkFast = false;
@@ -253,9 +258,10 @@ namespace DallaTec.Data
             _done = 0; _total = 0; _currentName = "";
             _repairScope = string.IsNullOrWhiteSpace(scope) ? "bad" : scope.Trim().ToLowerInvariant();
             TtsEngine.BulkFast = fast; TtsEngine.BulkNoFallback = true;
-            Task.Run(() => RunRepairAsync());
+            long tid = BeginTask("repair", 0);
+            Task.Run(() => { TaskLocal.Value = tid; return RunRepairAsync(); });
             LogService.Info("坏音频修复开始：范围 " + _repairScope + "（bad=mp3/缺文件；quality=再加数字与语速异常）");
-            return new { ok = true };
+            return new { ok = true, taskId = tid };
         }
 
         private static async Task RunRepairAsync()
@@ -312,6 +318,7 @@ namespace DallaTec.Data
 
                 foreach (var item in work)
                 {
+                    if (!await GateAsync()) break;
                     _currentName = item.name;
                     string tmp = Path.Combine(audioDir, $"s{item.id}.qc.mp3");
                     var qc = await SynthQcAsync(item.id, item.name, item.text, tmp, voice, spk, _role);
@@ -334,6 +341,7 @@ namespace DallaTec.Data
                     {
                         string finalPath = CommitQcAudio(qc.Path, item.id, audioDir);
                         SaveAudioPath(item.id, finalPath);
+                        RecordTake(item.id, finalPath, _role, true);
                     }
                     _done++;
                 }
@@ -341,7 +349,7 @@ namespace DallaTec.Data
             catch (Exception ex) { LogService.Error($"坏音频修复异常：{ex.Message}"); }
             finally
             {
-                ReleaseSlot(slot);
+                ReleaseSlot(slot); EndTask();
                 TtsEngine.BulkFast = false;
                 TtsEngine.BulkNoFallback = false;
                 lock (Locker) { _running = false; }
@@ -415,9 +423,10 @@ namespace DallaTec.Data
             }
             _categoryId = categoryId; _total = pick.Count; _done = 0; _currentName = "";
             _source = "DeepSeek"; _role = _role2 ?? "";
-            Task.Run(() => SynthRunAsync(categoryId, pick, product));
+            long tid = BeginTask("drafts", categoryId);
+            Task.Run(() => { TaskLocal.Value = tid; return SynthRunAsync(categoryId, pick, product); });
             LogService.Info($"草稿合成开始：{pick.Count} 条，分类 {categoryId}，角色 {_role}");
-            return new { ok = true };
+            return new { ok = true, taskId = tid };
         }
 
         public static long EnsurePoolCategory()
@@ -729,8 +738,10 @@ namespace DallaTec.Data
             _poolTotal = ids.Count; _poolDone = 0;
             string spk = CloneService.ResolveSpkForRole(role);
             LogService.Info($"版本池合成开始：{ids.Count} 条，角色 {role}");
+            long tid = BeginTask("pool", 0, role);
             Task.Run(async () =>
             {
+                TaskLocal.Value = tid;
                 bool slot = await TakeSlotAsync("版本池合成");
                 try
                 {
@@ -740,6 +751,7 @@ namespace DallaTec.Data
                     var qcSession = TtsQuality.BeginBatch("pool-" + ids.Count);
                     foreach (var id in ids)
                     {
+                        if (!await GateAsync()) break;
                         string text = "";
                         using (var conn = AppDb.Open())
                         using (var cmd = conn.CreateCommand())
@@ -761,6 +773,7 @@ namespace DallaTec.Data
                         {
                             string finalPath = CommitQcAudio(qc.Path, id, audioDir);
                             SaveAudioPath(id, finalPath);
+                            RecordTake(id, finalPath, role, true);
                             if (!qc.SpeedOnly) TtsQuality.AddToBatch(qcSession, BatchItemOf(id, $"s{id}", text, qc.SpokenText, spk, qc));
                         }
                         else
@@ -776,12 +789,12 @@ namespace DallaTec.Data
                 catch (Exception ex) { LogService.Error($"版本池合成异常：{ex.Message}"); }
                 finally
                 {
-                    ReleaseSlot(slot);
+                    ReleaseSlot(slot); EndTask();
                     lock (Locker) { _running = false; }
                     LogService.Info($"版本池合成结束：{_poolDone}/{_poolTotal}");
                 }
             });
-            return new { ok = true };
+            return new { ok = true, taskId = tid };
         }
 
         // 与后台批量合成队列共用 Locker/_running（同一把「合成锁」），绝不两路并发打克隆服务。
@@ -809,6 +822,7 @@ namespace DallaTec.Data
                 var qcSession = TtsQuality.BeginBatch("draft-" + catName);
                 foreach (var text in texts)
                 {
+                    if (!await GateAsync()) break;
                     exist++;
                     bool isProd = !string.IsNullOrWhiteSpace(product);
                     string name = isProd ? $"{product} · {catName}-{exist:00}" : $"{catName}-{exist:00}";
@@ -837,6 +851,7 @@ namespace DallaTec.Data
                     {
                         string finalPath = CommitQcAudio(qc.Path, scriptId, audioDir);
                         SaveAudioPath(scriptId, finalPath);
+                        RecordTake(scriptId, finalPath, _role, true);
                         if (!qc.SpeedOnly) TtsQuality.AddToBatch(qcSession, BatchItemOf(scriptId, name, text, qc.SpokenText, spk, qc));
                     }
                     else
@@ -850,7 +865,252 @@ namespace DallaTec.Data
                 await EnforceQcBatchAsync(qcSession, voice, spk, _role, audioDir);
             }
             catch { }
-            finally { ReleaseSlot(slot); lock (Locker) { _running = false; } }
+            finally { ReleaseSlot(slot); EndTask(); lock (Locker) { _running = false; } }
+        }
+
+        // ============================================================
+        // 合成任务会话：任务号 + 暂停/继续/取消；每条成音留一版（草稿），可切换、可重合成
+        // ============================================================
+
+        private static readonly AsyncLocal<long> TaskLocal = new AsyncLocal<long>();
+        private static readonly ConcurrentDictionary<long, string> TaskStates = new ConcurrentDictionary<long, string>(); // running | paused | cancelled | done
+        private static long _taskId;
+        private static string TakeDir => Path.Combine(AppDb.DataDir, "tts_takes");
+
+        // 新开一个任务（启动处已拿到合成锁），记进 tts_tasks
+        private static long BeginTask(string kind, long categoryId, string role = null)
+        {
+            using var conn = AppDb.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "INSERT INTO tts_tasks(kind,category_id,role,state) VALUES($k,$c,$r,'running'); SELECT last_insert_rowid();";
+            cmd.Parameters.AddWithValue("$k", kind);
+            cmd.Parameters.AddWithValue("$c", categoryId);
+            cmd.Parameters.AddWithValue("$r", role ?? _role ?? "");
+            long tid = Convert.ToInt64(cmd.ExecuteScalar());
+            TaskStates[tid] = "running";
+            _taskId = tid;
+            return tid;
+        }
+
+        private static void SaveTaskState(long tid, string state, bool finished = false)
+        {
+            try
+            {
+                using var conn = AppDb.Open();
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = "UPDATE tts_tasks SET state=$s" + (finished ? ", finished_at=datetime('now','localtime')" : "") + " WHERE id=$id";
+                cmd.Parameters.AddWithValue("$s", state);
+                cmd.Parameters.AddWithValue("$id", tid);
+                cmd.ExecuteNonQuery();
+            }
+            catch (Exception ex) { LogService.Warn($"[合成任务] 状态落库失败：{ex.Message}"); }
+        }
+
+        // 跑完（或被取消）：取消的保持 cancelled，其余记 done
+        private static void EndTask()
+        {
+            long tid = TaskLocal.Value;
+            if (tid <= 0) return;
+            string st = TaskStates.TryGetValue(tid, out var s) && s == "cancelled" ? "cancelled" : "done";
+            TaskStates[tid] = st;
+            SaveTaskState(tid, st, true);
+        }
+
+        // 每条开做前过闸：暂停就原地等，取消返回 false
+        private static async Task<bool> GateAsync()
+        {
+            long tid = TaskLocal.Value;
+            while (tid > 0 && TaskStates.TryGetValue(tid, out var st))
+            {
+                if (st == "cancelled") return false;
+                if (st != "paused") return true;
+                await Task.Delay(200);
+            }
+            return true;
+        }
+
+        /// <summary>当前任务：任务号、状态与进度（内存里没有就读库里最近一次）。</summary>
+        public static object Status()
+        {
+            long tid = _taskId;
+            string state = "idle", kind = "";
+            try
+            {
+                using var conn = AppDb.Open();
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = tid > 0 ? "SELECT id,kind,state FROM tts_tasks WHERE id=$id" : "SELECT id,kind,state FROM tts_tasks ORDER BY id DESC LIMIT 1";
+                cmd.Parameters.AddWithValue("$id", tid);
+                using var r = cmd.ExecuteReader();
+                if (r.Read())
+                {
+                    tid = r.GetInt64(0); kind = r.IsDBNull(1) ? "" : r.GetString(1); state = r.IsDBNull(2) ? "" : r.GetString(2);
+                    // 上次程序退出时没跑完的任务
+                    if (!TaskStates.TryGetValue(tid, out var live)) { if (state == "running" || state == "paused") state = "interrupted"; }
+                    else state = live;
+                }
+            }
+            catch { }
+            return new { ok = true, taskId = tid, kind, state, paused = state == "paused", progress = GetProgress() };
+        }
+
+        public static object Pause(long taskId) => SetTaskState(taskId, "paused", "running");
+        public static object Resume(long taskId) => SetTaskState(taskId, "running", "paused");
+        public static object Cancel(long taskId) => SetTaskState(taskId, "cancelled", "running", "paused");
+
+        // taskId=0 指当前任务；只允许从 from 里的状态切过去
+        private static object SetTaskState(long taskId, string to, params string[] from)
+        {
+            long tid = taskId > 0 ? taskId : _taskId;
+            if (tid <= 0 || !TaskStates.TryGetValue(tid, out var cur)) return new { ok = false, error = "没有这个合成任务（或已随程序退出结束）", taskId = tid };
+            if (!from.Contains(cur)) return new { ok = false, error = $"任务当前是 {cur}，不能改成 {to}", taskId = tid, state = cur };
+            TaskStates[tid] = to;
+            SaveTaskState(tid, to);
+            LogService.Info($"[合成任务] #{tid} {cur} → {to}");
+            return new { ok = true, taskId = tid, state = to };
+        }
+
+        // 成音另存一版进 tts_takes/，记一条草稿；current=true 时设为该话术的当前版
+        private static long RecordTake(long scriptId, string audioPath, string role, bool current, long taskId = -1)
+        {
+            try
+            {
+                Directory.CreateDirectory(TakeDir);
+                string take = Path.Combine(TakeDir, $"s{scriptId}_{DateTime.Now:yyyyMMddHHmmssfff}{Path.GetExtension(audioPath)}");
+                File.Copy(audioPath, take, true);
+                using var conn = AppDb.Open();
+                if (current) MarkCurrent(conn, scriptId, 0);
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = "INSERT INTO tts_drafts(task_id,script_id,role,path,is_current) VALUES($t,$s,$r,$p,$c); SELECT last_insert_rowid();";
+                cmd.Parameters.AddWithValue("$t", taskId >= 0 ? taskId : TaskLocal.Value);
+                cmd.Parameters.AddWithValue("$s", scriptId);
+                cmd.Parameters.AddWithValue("$r", role ?? "");
+                cmd.Parameters.AddWithValue("$p", Path.GetFileName(take));
+                cmd.Parameters.AddWithValue("$c", current ? 1 : 0);
+                return Convert.ToInt64(cmd.ExecuteScalar());
+            }
+            catch (Exception ex) { LogService.Warn($"[合成草稿] s{scriptId} 留版失败：{ex.Message}"); return 0; }
+        }
+
+        private static void MarkCurrent(SqliteConnection conn, long scriptId, long draftId)
+        {
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "UPDATE tts_drafts SET is_current=CASE WHEN id=$d THEN 1 ELSE 0 END WHERE script_id=$s";
+            cmd.Parameters.AddWithValue("$d", draftId);
+            cmd.Parameters.AddWithValue("$s", scriptId);
+            cmd.ExecuteNonQuery();
+        }
+
+        private static (long taskId, long scriptId, string role, string path)? LoadDraft(long draftId)
+        {
+            using var conn = AppDb.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "SELECT task_id,script_id,role,path FROM tts_drafts WHERE id=$id";
+            cmd.Parameters.AddWithValue("$id", draftId);
+            using var r = cmd.ExecuteReader();
+            if (!r.Read()) return null;
+            return (r.GetInt64(0), r.GetInt64(1), r.IsDBNull(2) ? "" : r.GetString(2), Path.Combine(TakeDir, r.IsDBNull(3) ? "" : r.GetString(3)));
+        }
+
+        /// <summary>某分类的话术及其各版成音（role 为空 = 全部角色）。</summary>
+        public static object Drafts(long categoryId, string role)
+        {
+            if (categoryId <= 0) return new { ok = false, error = "缺分类" };
+            var items = new List<object>();
+            var byScript = new Dictionary<long, List<object>>();
+            using var conn = AppDb.Open();
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "SELECT d.id,d.task_id,d.script_id,d.role,d.path,d.is_current,d.created_at FROM tts_drafts d JOIN scripts s ON s.id=d.script_id " +
+                                  "WHERE s.category_id=$c AND ($r='' OR d.role=$r) ORDER BY d.id";
+                cmd.Parameters.AddWithValue("$c", categoryId);
+                cmd.Parameters.AddWithValue("$r", role ?? "");
+                using var r = cmd.ExecuteReader();
+                while (r.Read())
+                {
+                    long sid = r.GetInt64(2);
+                    if (!byScript.TryGetValue(sid, out var list)) byScript[sid] = list = new List<object>();
+                    string file = r.IsDBNull(4) ? "" : r.GetString(4);
+                    list.Add(new { id = r.GetInt64(0), taskId = r.GetInt64(1), role = r.IsDBNull(3) ? "" : r.GetString(3), file,
+                        exists = File.Exists(Path.Combine(TakeDir, file)), current = r.GetInt64(5) == 1, at = r.IsDBNull(6) ? "" : r.GetString(6) });
+                }
+            }
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "SELECT id,name,text,audio_path FROM scripts WHERE category_id=$c ORDER BY id";
+                cmd.Parameters.AddWithValue("$c", categoryId);
+                using var r = cmd.ExecuteReader();
+                while (r.Read())
+                {
+                    long sid = r.GetInt64(0);
+                    items.Add(new { scriptId = sid, name = r.GetString(1), text = r.IsDBNull(2) ? "" : r.GetString(2), audio = r.IsDBNull(3) ? "" : r.GetString(3),
+                        drafts = byScript.TryGetValue(sid, out var ds) ? ds : new List<object>() });
+                }
+            }
+            return new { ok = true, categoryId, role = role ?? "", count = items.Count, items };
+        }
+
+        // 草稿要属于该任务（taskId=0 不校验）
+        private static string CheckDraft((long taskId, long scriptId, string role, string path)? d, long taskId)
+        {
+            if (d == null) return "没有这条草稿";
+            if (taskId > 0 && d.Value.taskId != taskId) return "草稿不属于这个任务";
+            return "";
+        }
+
+        /// <summary>把某一版设为话术当前音频（写回 audio/s{id}.* 和 scripts.audio_path）。</summary>
+        public static object SetCurrent(long taskId, long draftId)
+        {
+            var d = LoadDraft(draftId);
+            string err = CheckDraft(d, taskId);
+            if (err.Length > 0) return new { ok = false, error = err };
+            var (tid, sid, _, path) = d!.Value;
+            if (!File.Exists(path)) return new { ok = false, error = "这一版的音频文件已不在" };
+            string audioDir = Path.Combine(AppDb.DataDir, "audio");
+            Directory.CreateDirectory(audioDir);
+            string tmp = Path.Combine(audioDir, $"s{sid}.qc{Path.GetExtension(path)}");
+            File.Copy(path, tmp, true);
+            string finalPath = CommitQcAudio(tmp, sid, audioDir);
+            SaveAudioPath(sid, finalPath);
+            using (var conn = AppDb.Open()) MarkCurrent(conn, sid, draftId);
+            LogService.Info($"[合成草稿] s{sid} 改用第 {draftId} 版");
+            return new { ok = true, taskId = tid, draftId, scriptId = sid, audio = Path.GetFileName(finalPath) };
+        }
+
+        /// <summary>按这一版的话术和角色重合成一版（后台排队，不改当前版）。</summary>
+        public static object RegenDraft(long taskId, long draftId)
+        {
+            var d = LoadDraft(draftId);
+            string err = CheckDraft(d, taskId);
+            if (err.Length > 0) return new { ok = false, error = err };
+            var (tid, sid, role, _) = d!.Value;
+            string text = "", name = "";
+            using (var conn = AppDb.Open())
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "SELECT name,text FROM scripts WHERE id=$id";
+                cmd.Parameters.AddWithValue("$id", sid);
+                using var r = cmd.ExecuteReader();
+                if (r.Read()) { name = r.GetString(0); text = r.IsDBNull(1) ? "" : r.GetString(1); }
+            }
+            if (string.IsNullOrWhiteSpace(text)) return new { ok = false, error = "话术已删除或没有文字" };
+            Task.Run(async () =>
+            {
+                bool slot = await TakeSlotAsync("草稿重合成");
+                try
+                {
+                    string audioDir = Path.Combine(AppDb.DataDir, "audio");
+                    Directory.CreateDirectory(audioDir);
+                    var qc = await SynthQcAsync(sid, name, text, Path.Combine(audioDir, $"s{sid}.qc.mp3"), "clone", CloneService.ResolveSpkForRole(role), role);
+                    if (!qc.Ok) { LogService.Warn($"[合成草稿] {name} 重合成未过质检：{qc.Detail}"); return; }
+                    var fix = AudioProbe.Align(qc.Path);
+                    long nid = RecordTake(sid, fix.Path, role, false, tid);
+                    try { File.Delete(fix.Path); } catch { }
+                    LogService.Info($"[合成草稿] {name} 重合成一版：#{nid}");
+                }
+                catch (Exception ex) { LogService.Error($"[合成草稿] 重合成异常：{ex.Message}"); }
+                finally { ReleaseSlot(slot); }
+            });
+            return new { ok = true, queued = true, taskId = tid, draftId, scriptId = sid };
         }
 
         // ============================================================
@@ -983,6 +1243,7 @@ namespace DallaTec.Data
                 {
                     string finalPath = CommitQcAudio(tmp, it.ScriptId, audioDir);
                     SaveAudioPath(it.ScriptId, finalPath);
+                    RecordTake(it.ScriptId, finalPath, role, true);
                     TtsQuality.Store.MarkScript(it.ScriptId, "pass", "batch-resynth");
                     return Task.CompletedTask;
                 }

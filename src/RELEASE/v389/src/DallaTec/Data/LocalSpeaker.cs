@@ -18,11 +18,12 @@ public static class LocalSpeaker
     static int _gen;   // 代数：stop/切换时递增，老线程发现过期就停
     static System.Threading.Thread? _th;
 
-    public static bool Play(IEnumerable<string> paths, bool ensureAudible = false)
+    public static bool Play(IEnumerable<string> paths, bool ensureAudible = false, bool trace = false, bool waitForEnd = false)
     {
         var list = new List<string>();
         if (paths != null) foreach (var p in paths) if (!string.IsNullOrWhiteSpace(p) && File.Exists(p)) list.Add(p);
         if (list.Count == 0) { LogService.Warn("[本机试听] 没有可播的音频文件"); return false; }
+        if (trace) foreach (var p in list) LogService.Info("[本机试听] 播放 " + p);
         var (device, muted, volume, probeError) = ProbeDefault();
         LastAutoUnmuted = false;
         if (ensureAudible && string.IsNullOrWhiteSpace(probeError) && (muted || volume <= 0.001))
@@ -60,13 +61,15 @@ public static class LocalSpeaker
             return false;
         }
 
+        System.Threading.Thread th;
         lock (Lock)
         {
             if (my != _gen) { try { dev.Stop(); } catch { } try { dev.Dispose(); } catch { } try { first.Dispose(); } catch { } return false; }
-            var th = new System.Threading.Thread(() => Run(list, 1, my, first, dev)) { IsBackground = true, Name = "local-preview" };
+            th = new System.Threading.Thread(() => Run(list, 1, my, first, dev)) { IsBackground = true, Name = "local-preview" };
             _th = th;
             th.Start();
         }
+        if (waitForEnd) th.Join();   // 调用方要等整段放完（被 stop 打断也会返回）
         return true;
     }
 

@@ -1,0 +1,131 @@
+using System.Text.Json;
+using DallaTec.Data;
+using Xunit;
+
+namespace DallaTec.Tests;
+
+// 直播台的桥接方法：技能、下发库、门店、弹幕学习、防护节奏、长稿进度、主动弹幕
+public class LiveDeskTests
+{
+    static JsonElement A(object o) => JsonSerializer.SerializeToElement(o);
+    static string S(object o) => JsonSerializer.Serialize(o, new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+    static bool Ok(object r) => TestEnv.J(r).GetProperty("ok").GetBoolean();
+
+    public LiveDeskTests() => TestEnv.Init();
+
+    [Fact] // 30 Skill
+    public void SkillSaveUpdateDeleteReset()
+    {
+        var saved = TestEnv.J(SkillService.Save(A(new { name = "测试技能", role = "主播", content = "只讲到店自提" })));
+        var id = saved.GetProperty("skills").EnumerateArray().First(s => s.GetProperty("name").GetString() == "测试技能").GetProperty("id").GetString();
+        SkillService.Save(A(new { id, name = "测试技能改", content = "改后内容" }));
+        Assert.Contains("测试技能改", S(SkillService.List()));
+        Assert.False(Ok(SkillService.Save(A(new { name = "空内容", content = "" }))));
+        Assert.False(Ok(SkillService.Save(A(new { id = "sk_none", name = "x", content = "y" }))));
+        SkillService.Delete(id!);
+        Assert.DoesNotContain("测试技能改", S(SkillService.List()));
+        Assert.True(Ok(SkillService.Reset()));
+    }
+
+    [Fact] // 31 下发库：抽取一轮话术并记成批次
+    public void IssueLibraryExtractsARound()
+    {
+        var ds = new DataService();
+        long cat = TestEnv.J(WorkspaceService.CategoryAdd(A(new { name = "下发用" }))).GetProperty("id").GetInt64();
+        for (int i = 0; i < 4; i++) ds.AddScript(A(new { categoryId = cat, name = "句" + i, text = "下发测试话术第" + i + "句" }));
+        var libs = TestEnv.J(IssueService.LibSave(A(new { name = "测试下发库" })));
+        long lib = libs.GetProperty("libs").EnumerateArray().Last().GetProperty("id").GetInt64();
+        Assert.False(Ok(IssueService.LibSave(A(new { name = "" }))));
+        Assert.False(Ok(IssueService.Extract(A(new { libId = 0 }))));
+        var r = TestEnv.J(IssueService.Extract(A(new { libId = lib, count = 3 })));
+        Assert.True(r.GetProperty("ok").GetBoolean());
+        Assert.Equal(1, r.GetProperty("roundNo").GetInt64());
+        Assert.Contains("\"roundNo\":1", S(IssueService.BatchList(lib)));
+        IssueService.LibDelete(lib);
+        Assert.DoesNotContain("测试下发库", S(IssueService.LibList()));
+    }
+
+    [Fact] // 39 门店与当前讲解商品
+    public void StoresMatchDanmuAndLiveProduct()
+    {
+        var added = TestEnv.J(StoreService.BatchAdd("浙江,杭州,西湖区,文三路,测试文三店,文三路100号,10:00-22:00\n,,,,,"));
+        Assert.Equal(1, added.GetProperty("added").GetInt32());
+        var list = TestEnv.J(StoreService.List(A(new { q = "测试文三店" })));
+        long id = list[0].GetProperty("id").GetInt64();
+        StoreService.SetDefault(id);
+        var hit = TestEnv.J(StoreService.MatchTest("西湖区有店吗"));
+        Assert.True(hit.GetProperty("hit").GetBoolean());
+        Assert.Contains("文三", hit.GetProperty("answer").GetString());
+        Assert.False(Ok(StoreService.Save(A(new { name = "" }))));
+        StoreService.Delete(A(new { id }));
+        Assert.Equal(0, TestEnv.J(StoreService.List(A(new { q = "测试文三店" }))).GetArrayLength());
+
+        StoreService.LiveProductSet("测试套餐", "", "manual", true);
+        Assert.Equal("测试套餐", TestEnv.J(StoreService.LiveProductGet("")).GetProperty("value").GetString());
+    }
+
+    [Fact] // 32 预设话术批量录入与兜底池
+    public void PresetsAndFallback()
+    {
+        var r = TestEnv.J(DanmuLearnService.PresetBatchAdd(A(new { text = "怎么核销|到店出示券码即可\n# 注释\n只有触发词" })));
+        Assert.Equal(1, r.GetProperty("added").GetInt32());
+        Assert.Equal(1, r.GetProperty("skipped").GetInt32());
+        Assert.Contains("怎么核销", S(WorkspaceService.KnowledgeSearch("怎么核销", "quick")));
+        DanmuLearnService.FallbackSet(A(new { text = "感谢支持\n欢迎新朋友" }));
+        Assert.Equal("感谢支持\n欢迎新朋友", TestEnv.J(DanmuLearnService.FallbackGet()).GetProperty("text").GetString());
+        Assert.True(TestEnv.J(DanmuLearnService.Stats()).GetProperty("quick").GetInt64() >= 1);
+        Assert.True(Ok(DanmuLearnService.List(A(new { limit = 5 }))));
+    }
+
+    [Fact] // 41 防护灯与节奏档位
+    public void GuardLightsAndRhythmTiers()
+    {
+        GuardService.Ensure("tk", "测试号");
+        GuardService.SetConnected("tk", true);
+        GuardService.Ingest("tk");
+        var item = TestEnv.J(GuardService.Status()).GetProperty("items").EnumerateArray().First(x => x.GetProperty("key").GetString() == "tk");
+        Assert.Equal("green", item.GetProperty("light").GetString());
+        GuardService.Reset("tk");
+        Assert.DoesNotContain("测试号", S(GuardService.Status()));
+
+        Assert.False(Ok(RhythmService.SetConfig(50, 10)));
+        Assert.True(Ok(RhythmService.SetConfig(30, 200)));
+        Assert.False(Ok(RhythmService.SetLock("turbo")));
+        RhythmService.SetLock("high");
+        Assert.Equal("high", TestEnv.J(RhythmService.Status()).GetProperty("tier").GetString());
+        RhythmService.SetLock("");
+        Assert.False(TestEnv.J(RhythmService.Status()).GetProperty("locked").GetBoolean());
+
+        AutoActionService.SetConfig(A(new { autoact_cooldown = "45" }));
+        Assert.Equal(45, TestEnv.J(AutoActionService.Status()).GetProperty("cooldownSec").GetInt32());
+        Assert.Equal(JsonValueKind.Object, TestEnv.J(RiskScoreService.Status()).ValueKind);
+    }
+
+    [Fact] // 24 长稿进度：暂停时段落照收，完成后不再接受失败
+    public void LongformRunStateMachine()
+    {
+        LongformRun.Start("A", 3);
+        LongformRun.Pause();
+        var s = LongformRun.SegmentDone(0, 120);
+        Assert.Equal(1, s.Done);
+        Assert.Equal("paused", s.Status);
+        Assert.Equal("running", LongformRun.Resume().Status);
+        LongformRun.SegmentDone(1, 80);
+        var done = LongformRun.Complete();
+        Assert.Equal("done", done.Status);
+        Assert.Equal(200, done.Chars);
+        Assert.Equal("failed", LongformRun.Fail("网络断了").Status);
+        Assert.Equal("idle", LongformRun.Reset().Status);
+        Assert.Equal("idle", LongformRun.Fail("x").Status);
+    }
+
+    [Fact] // 23 主动弹幕：开关与每小时条数
+    public void ActiveDanmuSwitchAndRate()
+    {
+        var st = TestEnv.J(ActiveDanmuService.SetRate(30, 10));
+        Assert.Equal(30, st.GetProperty("min").GetInt32());
+        Assert.Equal(30, st.GetProperty("max").GetInt32());
+        Assert.True(TestEnv.J(ActiveDanmuService.SetOn(true)).GetProperty("on").GetBoolean());
+        Assert.False(TestEnv.J(ActiveDanmuService.SetOn(false)).GetProperty("on").GetBoolean());
+    }
+}
