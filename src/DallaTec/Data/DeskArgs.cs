@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace DallaTec.Data;
 
-/// 桥参数小工具：审核台、数据目标、问答卡、预告这几个服务共用，字符串和数字都认。
+/// 桥参数小工具：审核台、数据目标、问答卡、预告、话术包、录音台这几个服务共用，字符串和数字都认。
 internal static class DeskArgs
 {
     public static string Str(JsonElement e, string key, string def = "")

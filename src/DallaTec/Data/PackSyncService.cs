@@ -5,6 +5,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Data.Sqlite;
+using static DallaTec.Data.DeskArgs;
 
 namespace DallaTec.Data;
 
@@ -534,13 +535,4 @@ FROM scripts s LEFT JOIN categories c ON c.id=s.category_id GROUP BY s.category_
         catch { return ""; }
     }
 
-    private static string Str(JsonElement e, string k)
-        => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? (v.GetString() ?? "").Trim() : "";
-
-    private static long Long(JsonElement e, string k)
-    {
-        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(k, out var v)) return 0;
-        if (v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n)) return n;
-        return v.ValueKind == JsonValueKind.String && long.TryParse(v.GetString(), out n) ? n : 0;
-    }
 }

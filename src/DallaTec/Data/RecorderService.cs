@@ -2,6 +2,7 @@ using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
+using static DallaTec.Data.DeskArgs;
 
 namespace DallaTec.Data;
 
@@ -372,13 +373,4 @@ public static class RecorderService
     private static string SafeName(string s)
         => new string((s ?? "").Where(c => !Path.GetInvalidFileNameChars().Contains(c) && c != '/' && c != '\\').ToArray()).Trim();
 
-    private static string Str(JsonElement e, string k)
-        => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? (v.GetString() ?? "").Trim() : "";
-
-    private static long Long(JsonElement e, string k)
-    {
-        if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(k, out var v)) return 0;
-        if (v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n)) return n;
-        return v.ValueKind == JsonValueKind.String && long.TryParse(v.GetString(), out n) ? n : 0;
-    }
 }
