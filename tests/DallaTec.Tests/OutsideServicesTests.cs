@@ -188,7 +188,8 @@ public class OutsideServicesTests
         Assert.Equal("下午四点前下单当天发", hit.answer);
         Assert.NotEqual("", NodeQaClient.DownloadAsync(hit.audioUrl).GetAwaiter().GetResult());
 
-        var miss = "有没有停车位" + Tag;
+        // 漏答要问库里谁都不沾边的：替身按「存过的问题被问句包含」算命中，别的测试录的快捷问答「停车」推进问答库后会撞上「停车位」
+        var miss = "有没有充电桩" + Tag;
         Assert.NotEqual("qa", NodeQaClient.AskAsync(miss).GetAwaiter().GetResult().source);
         var rows = TestEnv.J(NodeQaClient.MissAsync(200).GetAwaiter().GetResult()).GetProperty("rows");
         var row = rows.EnumerateArray().First(x => x.GetProperty("text").GetString() == miss);

@@ -49,21 +49,42 @@ public class TtsBatchTests
         TestEnv.Stubs();
         WaitIdle();
         long cat = NewCategory("欢迎来到直播间，今天这批橙子是早上刚到的，个头匀称。");
-        NoQc(() =>
+        // 替身念得快，后面十几条一秒内就能做完，取消会落在整批跑完之后（任务已 done，取消不了）。
+        // 合成先过一道本机转发：第一条照常转给替身；记过一条之后再来的合成先卡住，取消落下再放行
+        var stand = TtsEngine.CloneUrl;
+        using var release = new ManualResetEventSlim(false);
+        LoopbackHttp hold = null!;
+        hold = new LoopbackHttp(q =>
         {
-            var start = J(TtsBatch.Start(cat, "主播"));
-            Assert.True(start.GetProperty("ok").GetBoolean(), start.ToString());
-            long tid = start.GetProperty("taskId").GetInt64();
-            Until(Progress, p => p.GetProperty("done").GetInt32() >= 1);
-            Assert.True(J(TtsBatch.Cancel(tid)).GetProperty("ok").GetBoolean());
-            var st = WaitIdle();
-            Assert.Equal("cancelled", st.GetProperty("state").GetString());
-            Assert.True(st.GetProperty("progress").GetProperty("done").GetInt32() < st.GetProperty("progress").GetProperty("total").GetInt32());
-            var d = DraftsOf(cat, "主播");
-            Assert.NotEmpty(d);
-            Assert.True(d[^1].GetProperty("current").GetBoolean() && d[^1].GetProperty("exists").GetBoolean());
-            Assert.Equal(tid, d[^1].GetProperty("taskId").GetInt64());
+            string body; lock (hold.Requests) body = hold.Requests[^1].body;
+            if (q.Url!.AbsolutePath == "/tts" && Progress().GetProperty("done").GetInt32() >= 1) release.Wait(TimeSpan.FromSeconds(60));
+            using var fwd = new HttpRequestMessage(new HttpMethod(q.HttpMethod), stand + q.Url.PathAndQuery);
+            if (q.HttpMethod == "POST") fwd.Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
+            if (q.Headers["X-Lane"] is { } lane) fwd.Headers.TryAddWithoutValidation("X-Lane", lane);
+            using var r = TestEnv.Http.Send(fwd);
+            return ((int)r.StatusCode, r.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult(), r.Content.Headers.ContentType?.ToString() ?? "application/octet-stream");
         });
+        TtsEngine.CloneUrl = hold.Url.TrimEnd('/');
+        try
+        {
+            NoQc(() =>
+            {
+                var start = J(TtsBatch.Start(cat, "主播"));
+                Assert.True(start.GetProperty("ok").GetBoolean(), start.ToString());
+                long tid = start.GetProperty("taskId").GetInt64();
+                Until(Progress, p => p.GetProperty("done").GetInt32() >= 1);
+                Assert.True(J(TtsBatch.Cancel(tid)).GetProperty("ok").GetBoolean());
+                release.Set();
+                var st = WaitIdle();
+                Assert.Equal("cancelled", st.GetProperty("state").GetString());
+                Assert.True(st.GetProperty("progress").GetProperty("done").GetInt32() < st.GetProperty("progress").GetProperty("total").GetInt32());
+                var d = DraftsOf(cat, "主播");
+                Assert.NotEmpty(d);
+                Assert.True(d[^1].GetProperty("current").GetBoolean() && d[^1].GetProperty("exists").GetBoolean());
+                Assert.Equal(tid, d[^1].GetProperty("taskId").GetInt64());
+            });
+        }
+        finally { release.Set(); TtsEngine.CloneUrl = stand; hold.Dispose(); }
     }
 
     [Fact] // 暂停闸：暂停后不开新条，继续后接着做；取消后的任务不能再继续
