@@ -414,7 +414,8 @@ namespace DallaTec {
                 or "VoicePoolFetch" or "MatAutoBind" or "CloneDetect" or "TrainUpload" or "TrainStatus" or "TrainCancel"
                 or "CastScan" or "CastPush" or "QaUpsert" or "OnlineOnce" or "QaMissDone"
                 or "TrainNodes" or "TrainState" or "TrainStart"
-                or "StudioSpeakText" or "VoiceMixPreview" or "StudioPreviewText" => true,
+                or "StudioSpeakText" or "VoiceMixPreview" or "StudioPreviewText"
+                or "QaTest" or "QaMissExport" or "QaLearnText" or "ProductAutoFill" => true,
                 _ => false
             };
         }
