@@ -415,7 +415,8 @@ namespace DallaTec {
                 or "CastScan" or "CastPush" or "QaUpsert" or "OnlineOnce" or "QaMissDone"
                 or "TrainNodes" or "TrainState" or "TrainStart"
                 or "StudioSpeakText" or "VoiceMixPreview" or "StudioPreviewText"
-                or "QaTest" or "QaMissExport" or "QaLearnText" or "ProductAutoFill" => true,
+                or "QaTest" or "QaMissExport" or "QaLearnText" or "ProductAutoFill"
+                or "ConsoleSendReply" or "ConsoleClickComponent" or "ActiveDanmuOnce" => true,
                 _ => false
             };
         }

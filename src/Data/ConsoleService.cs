@@ -329,12 +329,13 @@ namespace DallaTec.Data
             catch { return false; }
         }
 
-        internal static CoreWebView2Environment GetEnv(string key)
+        // 要 await：界面线程上同步等 CreateAsync 会卡死（完成回调靠界面线程的消息泵）
+        internal static async System.Threading.Tasks.Task<CoreWebView2Environment?> GetEnv(string key)
         {
             if (Envs.TryGetValue(key, out var env)) return env;
             var prof = ProfileDir(key);
             Directory.CreateDirectory(prof);
-            env = CoreWebView2Environment.CreateAsync(null, prof).GetAwaiter().GetResult();
+            env = await CoreWebView2Environment.CreateAsync(null, prof);
             Envs[key] = env;
             return env;
         }

@@ -132,7 +132,7 @@
     });
   }
 
-  // 回填回复框并发送；返回简短状态字符串
+  // 回填回复框并发送；返回简短状态字符串（宿主按是否含 "sent" 判定发出）
   window.__ytReply = function (text) {
     var box = replyBox();
     if (!box) return 'no-box';
@@ -152,13 +152,13 @@
     var btn = sendBtn();
     if (btn) {
       setTimeout(function () { btn.click(); }, 120);
-      return 'ok';
+      return 'sent';
     }
     // 没有发送按钮：模拟回车
     ['keydown', 'keypress', 'keyup'].forEach(function (t) {
       box.dispatchEvent(new KeyboardEvent(t, { key: 'Enter', code: 'Enter', keyCode: 13, which: 13, bubbles: true }));
     });
-    return 'enter';
+    return 'sent-enter';
   };
 
   window.__ytClickComponent = function (id) {

@@ -47,7 +47,7 @@ namespace DallaTec
                     // 否则会建到默认目录。
                     Directory.CreateDirectory(_profileDir);
 
-                    var env = ConsoleService.GetEnv(_key);
+                    var env = await ConsoleService.GetEnv(_key);
 
                     await WebView.EnsureCoreWebView2Async(env);
                     var core = WebView.CoreWebView2;
@@ -170,10 +170,8 @@ namespace DallaTec
         {
             try
             {
-                var core = WebView.CoreWebView2;
-                if (core == null) return "no-core";
                 var js = "window.__ytReply(" + JsonSerializer.Serialize(text) + ")";
-                return core.ExecuteScriptAsync(js).GetAwaiter().GetResult();
+                return RunScript(js);
             }
             catch (Exception ex)
             {
@@ -186,15 +184,28 @@ namespace DallaTec
         {
             try
             {
-                var core = WebView.CoreWebView2;
-                if (core == null) return "no-core";
                 var js = "window.__ytClickComponent(" + JsonSerializer.Serialize(id) + ")";
-                return core.ExecuteScriptAsync(js).GetAwaiter().GetResult();
+                return RunScript(js);
             }
             catch (Exception ex)
             {
                 return "err:" + ex.Message;
             }
+        }
+
+        // 页面脚本只能在界面线程上跑，而界面线程上同步等结果会卡死（完成回调要靠消息泵）：
+        // 后台线程调用 → 投递到界面线程执行，最多等 5 秒拿返回值；界面线程调用 → 只投递不等，回 "queued"
+        private string RunScript(string js)
+        {
+            if (Dispatcher.CheckAccess())
+            {
+                var core = WebView.CoreWebView2;
+                if (core == null) return "no-core";
+                _ = core.ExecuteScriptAsync(js);
+                return "queued";
+            }
+            var t = Dispatcher.InvokeAsync(() => WebView.CoreWebView2?.ExecuteScriptAsync(js) ?? Task.FromResult("no-core")).Task.Unwrap();
+            return t.Wait(5000) ? t.Result : "timeout";
         }
 
         private void OnBridgeWebMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e)
