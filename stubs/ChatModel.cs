@@ -65,7 +65,7 @@ static class ChatModel
     {
         var all = sys + "\n" + user;
         // 1) 「回复两个字：正常」这类：直接回冒号后那个词
-        var echo = Regex.Match(user, @"(?:只)?回(?:复|答)[^：:\n]{0,8}[：:]\s*([^\s，。,.!！]+)");
+        var echo = Regex.Match(user, @"(?:只)?回(?:复|答)[^：:\n]{0,8}[：:][ \t]*([^\s，。,.!！]+)");   // 词要在同一行，「快捷回复：」后面换行列清单的不算
         if (echo.Success) return echo.Groups[1].Value;
 
         var facts = Facts(sys, user);

@@ -77,6 +77,18 @@ public class LiveDeskTests
         Assert.True(Ok(DanmuLearnService.List(A(new { limit = 5 }))));
     }
 
+    [Fact] // 32 弹幕学习（DanmuLearnNow）：入库的原始弹幕经大模型沉淀成快捷回复
+    public void DanmuLearnTurnsRawDanmuIntoQuickReplies()
+    {
+        var q = "这个橙子甜不甜呀" + Guid.NewGuid().ToString("N")[..4];
+        DanmuLearnService.Ingest("测试台", "小王", q);
+        var r = TestEnv.J(DanmuLearnService.LearnOnceAsync().GetAwaiter().GetResult());
+        Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
+        var row = TestEnv.J(DanmuLearnService.List(A(new { limit = 50 }))).GetProperty("list").EnumerateArray().First(x => x.GetProperty("text").GetString() == q);
+        Assert.Equal("learned", row.GetProperty("status").GetString());
+        Assert.Contains(q, S(WorkspaceService.KnowledgeSearch(q, "quick")));
+    }
+
     [Fact] // 41 防护灯与节奏档位
     public void GuardLightsAndRhythmTiers()
     {
@@ -117,6 +129,16 @@ public class LiveDeskTests
         Assert.Equal("failed", LongformRun.Fail("网络断了").Status);
         Assert.Equal("idle", LongformRun.Reset().Status);
         Assert.Equal("idle", LongformRun.Fail("x").Status);
+    }
+
+    [Fact] // 24 长口播润色（MatPolishLongform 调的批量润色）：逐行对应，违规说法改掉
+    public void PolishLongformKeepsLinesAndFixesWording()
+    {
+        var lines = new List<string> { "家人们，这款橙子今天包邮到家，赶紧拍", "果肉饱满，汁水很足，到店就能提" };
+        var outLines = ProductCardBridge.PolishLongformBatch(lines);
+        Assert.Equal(2, outLines.Count);
+        Assert.All(outLines, l => Assert.False(string.IsNullOrWhiteSpace(l)));
+        Assert.All(outLines, l => Assert.Null(ComplianceWords.Find(l)));
     }
 
     [Fact] // 23 主动弹幕：开关与每小时条数
