@@ -188,7 +188,7 @@ public static class WorkspaceService
                 if (ext != ".mp3" && ext != ".wav" && ext != ".m4a" && ext != ".flac") continue;
                 try
                 {
-                    if (archived.Contains(f)) continue;
+                    if (archived.Contains(f) || archived.Contains(Path.GetRelativePath(AudioDir, f).Replace('\\', '/'))) continue;
                     var fi = new FileInfo(f);
                     var rel = Path.GetRelativePath(root, f);
                     var url = host == "file" ? "file:///" + f.Replace('\\', '/') : $"https://{host}/" + rel.Replace('\\', '/');
@@ -1032,8 +1032,8 @@ public static class WorkspaceService
         foreach (var o in cons)
         {
             var je = System.Text.Json.JsonSerializer.SerializeToElement(o);
-            if (je.TryGetProperty("profileExists", out var pe) && pe.GetBoolean()) pOk++;
-            if (je.TryGetProperty("windowOpen", out var wo) && wo.GetBoolean()) pw++;
+            if (je.TryGetProperty("hasProfile", out var pe) && pe.GetBoolean()) pOk++;
+            if (je.TryGetProperty("open", out var wo) && wo.GetBoolean()) pw++;
         }
         var cats2 = new List<object>();
         using (var cmd = con.CreateCommand())

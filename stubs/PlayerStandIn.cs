@@ -112,6 +112,7 @@ sealed class PlayerHost : IDisposable
     {
         try
         {
+            c.Response.KeepAlive = false;   // 同总入口：空闲长连接会被掐掉，答完就关
             var path = c.Request.Url?.AbsolutePath ?? "/";
             var method = c.Request.HttpMethod.ToUpperInvariant();
             if (method == "GET" && path == "/status") { Json(c, 200, Status()); return; }

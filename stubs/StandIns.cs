@@ -56,6 +56,7 @@ sealed class StandInHost : IDisposable
             Resp resp;
             try { resp = Route(r); }
             catch (Exception ex) { resp = Resp.Json(new { ok = false, error = ex.GetType().Name + ": " + ex.Message }, 500); }
+            c.Response.KeepAlive = false;   // 空闲的长连接会被监听器掐掉，程序的共用 HttpClient 会偶发失败；每次答完就关
             resp.Write(c.Response);
         }
         catch { }
@@ -157,10 +158,12 @@ sealed class Req
                 head.Contains("name=" + name + ";", StringComparison.OrdinalIgnoreCase) ||
                 head.Contains("name=" + name + "\r", StringComparison.OrdinalIgnoreCase))
             {
+                // .NET 的 MultipartFormDataContent 对非 ASCII 文件名发 filename="=?utf-8?B?…?=" 加 filename*=utf-8''…，取后者
+                var fx = System.Text.RegularExpressions.Regex.Match(head, "filename\\*=utf-8''([^;\r\n]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 var fm = System.Text.RegularExpressions.Regex.Match(head, "filename=\"?([^\";\r\n]+)\"?");
                 int dataStart = headEnd + 4, dataEnd = next - 2;
                 var data = Body[dataStart..Math.Max(dataStart, dataEnd)];
-                return (fm.Success ? fm.Groups[1].Value : name, data);
+                return (fx.Success ? Uri.UnescapeDataString(fx.Groups[1].Value) : fm.Success ? fm.Groups[1].Value : name, data);
             }
             pos = next;
         }

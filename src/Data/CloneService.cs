@@ -741,7 +741,9 @@ public static class CloneService
             if (IsRemote)
             {
                 // 远程模式：上传到算力中心样片池，返回远端路径
-                return UploadToNode(srcPath);
+                var remote = UploadToNode(srcPath);
+                InvalidateRemoteSampleCache();
+                return remote;
             }
             Directory.CreateDirectory(SamplesDir);
             var name = Path.GetFileName(srcPath);

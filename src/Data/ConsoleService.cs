@@ -148,6 +148,13 @@ namespace DallaTec.Data
                             d.Name = name.GetString()!;
                     }
                 }
+                foreach (var x in arr.EnumerateArray())
+                {
+                    string S(string n) => x.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
+                    var key = S("key");
+                    if (key.Length > 0 && S("url").Length > 0 && !defaults.Any(d => d.Key == key))
+                        defaults.Add(new PlatformDef { Key = key, Name = S("name"), Url = S("url"), Logo = S("logo") });
+                }
                 return defaults;
             }
             catch { return defaults; }

@@ -445,7 +445,10 @@ public static partial class StudioServer
             var json = JsonSerializer.Deserialize<JsonElement>(body is { Length: > 0 } ? Encoding.UTF8.GetString(body) : "{}");
             var id = json.TryGetProperty("id", out var v) && v.ValueKind == JsonValueKind.String ? (v.GetString() ?? "") : "";
             if (id.Length == 0) return new { ok = false, message = "id 为空" };
-            NotifyPlay(id);
+            var dev = Str(json, "deviceId");
+            if (dev.Length == 0) dev = Str(json, "device");
+            dynamic played = NotifyPlay(id, Str(json, "channel"), dev);
+            if (!played.ok) return new { ok = false, message = (string)played.error };
             // 顺手下这一手的「口播主题」—— 否则节奏队列里的 expect 可能还留着上一轮的主题。
             // 没带就不动，免得旧手机误伤。
             var theme = Str(json, "theme");

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using DallaTec.Data;
 using Xunit;
@@ -97,6 +98,14 @@ public class LiveDeskTests
         GuardService.Ingest("tk");
         var item = TestEnv.J(GuardService.Status()).GetProperty("items").EnumerateArray().First(x => x.GetProperty("key").GetString() == "tk");
         Assert.Equal("green", item.GetProperty("light").GetString());
+        // 11 分钟没弹幕 → 红灯；刚播过实时内容 → 断档档位有值。风险分两样都要算进去
+        var st = ((System.Collections.IDictionary)typeof(GuardService).GetField("States", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!)["tk"]!;
+        st.GetType().GetField("LastChat")!.SetValue(st, DateTime.Now.AddMinutes(-11));
+        LiveReplyService.MarkRealtime("测试");
+        var risk = TestEnv.J(RiskScoreService.Status()).GetProperty("items").EnumerateArray().First(x => x.GetProperty("key").GetString() == "tk");
+        Assert.Equal(90, risk.GetProperty("sub").GetProperty("reason").GetInt32());
+        Assert.Equal("green", risk.GetProperty("sub").GetProperty("idleBand").GetString());
+        Assert.Contains("10 分钟无互动", risk.GetProperty("reason").GetString());
         GuardService.Reset("tk");
         Assert.DoesNotContain("测试号", S(GuardService.Status()));
 

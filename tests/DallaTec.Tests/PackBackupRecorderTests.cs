@@ -127,10 +127,12 @@ public class PackBackupRecorderTests
     public void RecorderConfigAndAutoIngest()
     {
         Assert.True(J(RecorderService.ConfigGet()).GetProperty("ok").GetBoolean());
-        var src = Wav(Path.Combine(TestEnv.DataDir, "take_" + U() + ".wav"), 1.0, 0.5);
+        var src = Wav(Path.Combine(TestEnv.DataDir, "take_" + U() + ".mp3"), 1.0, 0.5);   // 其实是 WAV
         var r = J(RecorderService.AutoIngest(A(new { path = src, text = "录的开场白" })));
         Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString());
         Assert.StartsWith("rec/", r.GetProperty("rel").GetString());
+        Assert.EndsWith(".wav", r.GetProperty("rel").GetString());   // 收进来的那份改对扩展名
+        Assert.True(File.Exists(src));                                // 用户的原文件不动
         Assert.InRange(r.GetProperty("sec").GetDouble(), 0.9, 1.1);
         var open = J(RecorderService.OpenInScripts(A(new { rel = r.GetProperty("rel").GetString() })));
         Assert.Equal(r.GetProperty("id").GetInt64(), open.GetProperty("id").GetInt64());

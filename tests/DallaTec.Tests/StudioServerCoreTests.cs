@@ -84,6 +84,11 @@ public class StudioServerCoreTests
         var r = TestEnv.J(StudioServer.PushAudioFile(TempAudio(), ""));
         Assert.False(r.GetProperty("ok").GetBoolean());
         Assert.Equal(before + 1, Get("/api/studio/status").GetProperty("droppedPushes").GetInt64());
+        // 手机上行的 play 带着自己的渠道 / 设备：只给这一路；什么都没带就如实说丢了
+        Assert.True(Post("/api/studio/play", new { id = "lib/welcome.wav", deviceId = da, channel = a }).GetProperty("ok").GetBoolean());
+        Assert.True(Has(Poll(a, da, since), "lib/welcome.wav"));
+        Assert.False(Has(Poll(b, db, since), "lib/welcome.wav"));
+        Assert.False(Post("/api/studio/play", new { id = "lib/welcome.wav" }).GetProperty("ok").GetBoolean());
         Off(a, da); Off(b, db);
     }
 
@@ -96,7 +101,7 @@ public class StudioServerCoreTests
         var full = Path.Combine(WorkspaceService.AudioDir, rel);
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
         File.WriteAllBytes(full, new byte[] { 1, 2, 3 });
-        Assert.True(Post("/api/studio/play", new { id = rel }).GetProperty("ok").GetBoolean());
+        Assert.True(Post("/api/studio/play", new { id = rel, channel = ch }).GetProperty("ok").GetBoolean());
         var item = Poll(ch, dev, since).GetProperty("data").EnumerateArray().First(x => x.GetProperty("id").GetString() == rel);
         Assert.Equal("play", item.GetProperty("kind").GetString());
         using var audio = await TestEnv.Http.GetAsync(TestEnv.Url("/api/studio/audio/" + Uri.EscapeDataString(rel)));
@@ -187,10 +192,13 @@ public class StudioServerCoreTests
     {
         string ch = "on" + U(), dev = "d" + U();
         Poll(ch, dev, 0, "&tag=live&product=%E9%B8%A1%E7%88%AA&beat=3&beat_left=12.5");
+        Post("/api/studio/channel/lane", new { device = dev, lane = "c3" });
         var c = Get("/api/studio/onair").GetProperty("channels").EnumerateArray().Single(x => x.GetProperty("channel").GetString() == ch);
         Assert.Equal("鸡爪", c.GetProperty("product").GetString());
         Assert.Equal(3, c.GetProperty("beat").GetInt32());
         Assert.Equal(dev, c.GetProperty("devices")[0].GetString());
+        Assert.Equal("C3", c.GetProperty("lane").GetString());   // 路号编排在手机上，渠道跟着它走
+        Post("/api/studio/channel/lane", new { device = dev, lane = "" });
         Off(ch, dev);
         Assert.DoesNotContain(Get("/api/studio/onair").GetProperty("channels").EnumerateArray(), x => x.GetProperty("channel").GetString() == ch);
 

@@ -54,7 +54,8 @@ public class WorkspaceBridgeTests
         Assert.Contains("手动触发同步", S(WorkspaceService.SyncLogs()));
         WorkspaceService.DeviceRename(A(new { id = dev, name = "手机改名" }));
         Assert.Contains("手机改名", S(ds.GetDevices()));
-        Assert.True(TestEnv.J(ds.Stats()).EnumerateObject().Any());
+        ds.AddKnowledge(A(new { title = "统计用", content = "一条" }));
+        Assert.True(TestEnv.J(ds.Stats()).GetProperty("knowledge").GetInt64() > 0);
         WorkspaceService.DeviceDelete(A(new { id = dev }));
         Assert.DoesNotContain("手机改名", S(ds.GetDevices()));
         var tele = TestEnv.J(ds.GetTelemetry());
@@ -102,8 +103,10 @@ public class WorkspaceBridgeTests
         long cat = Id(WorkspaceService.CategoryAdd(A(new { name = "剪辑" })));
         var arc = TestEnv.J(WorkspaceService.ArchiveAudio(A(new { name = "cut2.wav", data, scriptName = "剪辑二", categoryId = cat })));
         Assert.Contains("剪辑二", S(ds.ListScripts(cat)));
+        Assert.DoesNotContain("cut2.wav", S(WorkspaceService.ListAudioAssets()));
         WorkspaceService.UnarchiveAudio(A(new { path = arc.GetProperty("path").GetString() }));
         Assert.Equal(0, TestEnv.J(ds.ListScripts(cat)).GetArrayLength());
+        Assert.Contains("cut2.wav", S(WorkspaceService.ListAudioAssets()));
         Assert.False(TestEnv.J(WorkspaceService.DeleteAudio(A(new { path = "/etc/hostname" }))).GetProperty("ok").GetBoolean());
         Assert.True(TestEnv.J(WorkspaceService.DeleteAudio(A(new { path = saved.GetProperty("path").GetString() }))).GetProperty("ok").GetBoolean());
         Assert.False(TestEnv.J(WorkspaceService.SaveAudioFile(A(new { name = "x.wav", data = "" }))).GetProperty("ok").GetBoolean());

@@ -862,7 +862,19 @@ public class DataService
             cmd.CommandText = "SELECT COUNT(*) FROM devices";
             devices = Convert.ToInt64(cmd.ExecuteScalar());
         }
-        return new { scripts, categories, devices, reports = 0, knowledge = 0 };
+        long reports = 0;
+        long knowledge = 0;
+        using (var cmd = conn.CreateCommand())
+        {
+            cmd.CommandText = "SELECT COUNT(*) FROM reports";
+            reports = Convert.ToInt64(cmd.ExecuteScalar());
+        }
+        using (var cmd = conn.CreateCommand())
+        {
+            cmd.CommandText = "SELECT COUNT(*) FROM knowledge";
+            knowledge = Convert.ToInt64(cmd.ExecuteScalar());
+        }
+        return new { scripts, categories, devices, reports, knowledge };
     }
 
     private static string GetString(JsonElement e, string key, string def)

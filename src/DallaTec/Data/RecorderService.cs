@@ -169,10 +169,9 @@ public static class RecorderService
     {
         try
         {
-            var fix = AudioProbe.Align(src); // 扩展名对齐真实格式
-            src = fix.Path;
+            var fmt = AudioProbe.DetectFile(src); // 真实格式；扩展名只在收进来的那份上对齐，不动用户的原文件
             double sec = 0; float peak = 0;
-            if (fix.Format == "wav")
+            if (fmt == "wav")
             {
                 string err;
                 (sec, peak, err) = Measure(src);
@@ -180,7 +179,7 @@ public static class RecorderService
                 if (sec < MinSec) return new { ok = false, error = $"录音太短（{sec:0.00}s）", sec };
                 if (peak < SilencePeak) return new { ok = false, error = $"几乎没有声音（峰值 {peak:0.000}）", peak };
             }
-            else if (fix.Format.Length == 0) return new { ok = false, error = "认不出的音频格式" };
+            else if (fmt.Length == 0) return new { ok = false, error = "认不出的音频格式" };
 
             // 不在 audio\rec 下的先复制进来
             var recRoot = Path.GetFullPath(RecDir) + Path.DirectorySeparatorChar;
@@ -188,15 +187,17 @@ public static class RecorderService
             if (!full.StartsWith(recRoot, StringComparison.OrdinalIgnoreCase))
             {
                 Directory.CreateDirectory(RecDir);
-                var dest = Path.Combine(RecDir, Path.GetFileName(full));
-                if (File.Exists(dest)) dest = Path.Combine(RecDir, Path.GetFileNameWithoutExtension(full) + "_" + DateTime.Now.ToString("HHmmssfff") + Path.GetExtension(full));
+                var fn = Path.ChangeExtension(Path.GetFileName(full), AudioProbe.ExtFor(fmt));
+                var dest = Path.Combine(RecDir, fn);
+                if (File.Exists(dest)) dest = Path.Combine(RecDir, Path.GetFileNameWithoutExtension(fn) + "_" + DateTime.Now.ToString("HHmmssfff") + Path.GetExtension(fn));
                 File.Copy(full, dest);
                 full = dest;
             }
+            else full = AudioProbe.Align(full).Path;
             var rel = Rel(full);
             var (id, cat, created) = Register(rel, categoryId, name.Length > 0 ? name : Path.GetFileNameWithoutExtension(full), text, sec);
             LogService.Info($"录音已收录：{rel} → 话术 #{id}");
-            return new { ok = true, id, categoryId = cat, created, rel, path = full, sec = Math.Round(sec, 2), peak = Math.Round(peak, 3), format = fix.Format };
+            return new { ok = true, id, categoryId = cat, created, rel, path = full, sec = Math.Round(sec, 2), peak = Math.Round(peak, 3), format = fmt };
         }
         catch (Exception e) { return new { ok = false, error = e.Message }; }
     }

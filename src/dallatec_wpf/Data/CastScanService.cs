@@ -277,14 +277,14 @@ public static class CastScanService
             bool isApl = instanceFull.EndsWith("._airplay._tcp.local", StringComparison.OrdinalIgnoreCase);
             if (!isCcast && !isApl) continue;
 
-            if (!srvInfo.TryGetValue(kvPtr.Key, out var srv)) continue;
+            if (!srvInfo.TryGetValue(instanceFull, out var srv)) continue;
             // 优先用包内的 A；没有则回退到报文源 IP（mDNS 响应通常一个包里就带全）
             string ip = aMap.TryGetValue(srv.Target, out var a) ? a : srcIp;
             if (string.IsNullOrWhiteSpace(ip)) continue;
 
-            Dictionary<string, string> txt = txtMap.TryGetValue(kvPtr.Key, out var t) ? t : new Dictionary<string, string>();
+            Dictionary<string, string> txt = txtMap.TryGetValue(instanceFull, out var t) ? t : new Dictionary<string, string>();
             // 友好名：TXT 的 fn（如 "Living Room TV"）；没有就回退到记录名本身
-            string frName = txt.TryGetValue("fn", out var f) && !string.IsNullOrWhiteSpace(f) ? f : kvPtr.Key;
+            string frName = txt.TryGetValue("fn", out var f) && !string.IsNullOrWhiteSpace(f) ? f : instanceFull;
             // 设备型号：TXT 的 md（如 "Chromecast"）
             string model = txt.TryGetValue("md", out var m) ? m : "";
 

@@ -66,7 +66,7 @@ public static class RiskScoreService
         {
             using var dd = JsonDocument.Parse(JsonSerializer.Serialize(LiveReplyService.Stats()));
             if (dd.RootElement.TryGetProperty("lastHour", out var lh)) lastHour = lh.GetInt32();
-            if (dd.RootElement.TryGetProperty("idleSeconds", out var iv)) idle = iv.GetInt64();
+            if (dd.RootElement.TryGetProperty("secondsSinceLast", out var iv)) idle = iv.GetInt64();
         }
         catch { }
 
@@ -91,8 +91,8 @@ public static class RiskScoreService
                     var key = it.TryGetProperty("key", out var v1) ? v1.GetString() ?? "" : "";
                     var name = it.TryGetProperty("name", out var v2) ? v2.GetString() ?? "" : "";
                     var connected = it.TryGetProperty("connected", out var v3) && v3.GetBoolean();
-                    var level = it.TryGetProperty("level", out var v4) ? v4.GetString() ?? "" : "";
-                    var tip = it.TryGetProperty("tip", out var v5) ? v5.GetString() ?? "" : "";
+                    var level = it.TryGetProperty("light", out var v4) ? v4.GetString() ?? "" : "";
+                    var tip = it.TryGetProperty("reason", out var v5) ? v5.GetString() ?? "" : "";
 
                     var scoreReason = connected ? ScoreOf(level) : 0;   // 未 connected 的通道不积分
                     int idleScore; string idleBand;
