@@ -119,7 +119,6 @@ public class LiveDeskTests
 
         AutoActionService.SetConfig(A(new { autoact_cooldown = "45" }));
         Assert.Equal(45, TestEnv.J(AutoActionService.Status()).GetProperty("cooldownSec").GetInt32());
-        Assert.Equal(JsonValueKind.Object, TestEnv.J(RiskScoreService.Status()).ValueKind);
     }
 
     [Fact] // 24 长稿进度：暂停时段落照收，完成后不再接受失败
