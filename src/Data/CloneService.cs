@@ -370,6 +370,7 @@ public static class CloneService
             string oldName = s?.name ?? Path.GetFileNameWithoutExtension(path);
             bool done = false;
             string? lastErr = null;
+            string roleName = newName; // 改名后列表里的名字：本机=新文件名（带扩展名），节点=新名
 
             // 有远端路径当前就走节点改名 —— 本机不能当真相（另一台机维护资源库时本机空空如也）
             bool srcRemote = s != null && !string.IsNullOrWhiteSpace(s.remotePath);
@@ -387,7 +388,7 @@ public static class CloneService
                     if (File.Exists(dst) && !string.Equals(src, dst, StringComparison.OrdinalIgnoreCase))
                         return new { ok = false, error = "新名称已存在" };
                     if (!MoveWithRetry(src, dst)) { lastErr = "本机文件被占用（已停播重试 5 次）"; break; }
-                    done = true;
+                    done = true; roleName = newName + ext;
                     break;
                 }
             }
@@ -406,7 +407,7 @@ public static class CloneService
                 {
                     using var cmd = conn.CreateCommand();
                     cmd.CommandText = "UPDATE settings SET key=$nk WHERE key=$old";
-                    cmd.Parameters.AddWithValue("$nk", RoleKey(newName));
+                    cmd.Parameters.AddWithValue("$nk", RoleKey(roleName));
                     cmd.Parameters.AddWithValue("$old", RoleKey(oldK));
                     cmd.ExecuteNonQuery();
                 }

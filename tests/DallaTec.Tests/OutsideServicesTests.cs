@@ -88,6 +88,19 @@ public class OutsideServicesTests
         Assert.True(ts.GetProperty("hasFile").GetBoolean());
     }
 
+    // 17 样片改名：副播角色跟着改名后列出的名字（本机=带扩展名的新文件名）走
+    [Fact]
+    public void Clone_rename_keeps_voice_role()
+    {
+        TestEnv.Stubs();
+        var imported = CloneService.ImportSample(Wav("改名样片", "role_" + Tag));
+        Assert.True(TestEnv.J(CloneService.VoiceRoleSet(Path.GetFileName(imported), "cohost")).GetProperty("ok").GetBoolean());
+        Assert.True(TestEnv.J(CloneService.RenameSample(imported, "role_" + Tag + "-晚场")).GetProperty("ok").GetBoolean());
+        var renamed = "role_" + Tag + "-晚场.wav";
+        Assert.Equal("cohost", TestEnv.J(CloneService.VoiceRolesGet()).GetProperty(renamed).GetString());
+        Assert.Equal(renamed, Path.GetFileName(CloneService.ResolveSpkForRole("副播")));
+    }
+
     // 20 训练音色：素材能传上去，开训被节点拒绝（没装训练环境），产物为空
     [Fact]
     public void Train_upload_then_start_reports_no_training_environment()

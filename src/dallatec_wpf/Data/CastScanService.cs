@@ -206,7 +206,7 @@ public static class CastScanService
 
         int pos = 12;
         int qd = (data[4] << 8) | data[5];
-        int an = (data[6] << 8) | data[7];
+        int an = ((data[6] << 8) | data[7]) + ((data[8] << 8) | data[9]) + ((data[10] << 8) | data[11]); // 应答 + 授权 + 附加段（SRV/TXT/A 常在附加段，按同一循环读）
         // 跳过问题段
         for (int i = 0; i < qd; i++)
         {
