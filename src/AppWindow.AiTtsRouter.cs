@@ -278,6 +278,7 @@ public static partial class StudioServer
                         + DateTime.Now.ToString("HHmmssfff") + "_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ext;
             string dest = Path.Combine(dir, id);
             File.Copy(fullPath, dest, overwrite: true);
+            try { File.SetLastWriteTimeUtc(dest, DateTime.UtcNow); } catch { }
             string url = $"http://{LocalIp()}:{_port}/api/studio/audio/tmp/{Uri.EscapeDataString(id)}";
             string dev = (device ?? "").Trim();
             string ch = (channel ?? "").Trim();
@@ -395,7 +396,7 @@ public static partial class StudioServer
             {
                 cmd.CommandText = "SELECT id,name,grp,COALESCE(sort,0),COALESCE(auto_kind,''),COALESCE(enabled,1) FROM categories ORDER BY id";
                 using var r = cmd.ExecuteReader();
-                while (r.Read()) sb.Append(r.GetInt64(0)).Append('|').Append(r.IsDBNull(1) ? "" : r.GetString(1)).Append('|').Append(r.GetInt64(3)).Append('|').Append(r.IsDBNull(5) ? 1 : r.GetInt64(5)).Append('\n');
+                while (r.Read()) sb.Append(r.GetInt64(0)).Append('|').Append(r.IsDBNull(1) ? "" : r.GetString(1)).Append('|').Append(r.IsDBNull(2) ? "" : Convert.ToString(r.GetValue(2))).Append('|').Append(r.GetInt64(3)).Append('|').Append(r.IsDBNull(4) ? "" : Convert.ToString(r.GetValue(4))).Append('|').Append(r.IsDBNull(5) ? 1 : r.GetInt64(5)).Append('\n');
             }
             using (var cmd = conn.CreateCommand())
             {
