@@ -57,13 +57,14 @@ namespace DallaTec.Data
             try
             {
                 using var db = AppDb.Open();
+                var seen = false;
                 using (var c = db.CreateCommand())
                 {
                     c.CommandText = "SELECT COUNT(*) FROM danmu_learn WHERE dedup_key=$k AND created_at > datetime('now','localtime','-1 day')";
                     c.Parameters.AddWithValue("$k", dedup);
-                    if (Convert.ToInt64(c.ExecuteScalar()) > 0) return;     // 一天内重复话题不再入库
+                    if (Convert.ToInt64(c.ExecuteScalar()) > 0) seen = true;     // 一天内重复话题不再入库
                 }
-                using (var c = db.CreateCommand())
+                if (!seen) using (var c = db.CreateCommand())
                 {
                     c.CommandText = "INSERT INTO danmu_learn(platform,author,text,dedup_key,status) VALUES($p,$a,$t,$k,'raw')";
                     c.Parameters.AddWithValue("$p", platform ?? ""); c.Parameters.AddWithValue("$a", author ?? ""); c.Parameters.AddWithValue("$t", text); c.Parameters.AddWithValue("$k", dedup);
@@ -386,6 +387,7 @@ namespace DallaTec.Data
                             }
                         }
                     }
+                    foreach (var b in batch) if (!decisions.ContainsKey(b.Id)) decisions[b.Id] = ("dup", "");
                 }
             }
             catch { }
@@ -396,7 +398,7 @@ namespace DallaTec.Data
                 {
                     using var c = db.CreateCommand();
                     c.CommandText = "UPDATE danmu_learn SET status=$s, type=$ty, answer=$a, learned_at=datetime('now','localtime') WHERE id=$id";
-                    var st = kv.Value.Answer == "dup" ? "skipped" : (kv.Value.Answer == "empty" ? "empty" : "learned");
+                    var st = kv.Value.Type == "dup" ? "skipped" : (kv.Value.Answer == "empty" ? "empty" : "learned");
                     c.Parameters.AddWithValue("$s", st); c.Parameters.AddWithValue("$ty", kv.Value.Type); c.Parameters.AddWithValue("$a", kv.Value.Answer == "dup" || kv.Value.Answer == "empty" ? "" : kv.Value.Answer);
                     c.Parameters.AddWithValue("$id", kv.Key); c.ExecuteNonQuery();
                 }
