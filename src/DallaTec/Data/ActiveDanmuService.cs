@@ -489,6 +489,7 @@ namespace DallaTec.Data
                 foreach (var b in Fallback)
                 {
                     if (Pool.Count >= 24) break;
+                    if (Recent.Any(x => Norm(x) == Norm(b))) continue;
                     PoolSeen.Add(Norm(b));
                     if (!Pool.Contains(b)) Pool.Add(b);
                 }
