@@ -289,6 +289,7 @@ public static class AutoReplyService
                     _busyChans.TryRemove(new KeyValuePair<string, long>(ch, busyToken));
                     if (_pending.TryRemove(ch, out var pend) && (DateTime.Now - pend.At).TotalSeconds <= 20)
                     {
+                        lock (Locker) LastAt.Remove(ch);
                         var pn = pend.Nick;
                         var pt = pend.Text;
                         var pd = pend.Dev;
@@ -310,6 +311,7 @@ public static class AutoReplyService
                         LogService.Warn("[自动回答] 超时 180 秒未完成，已释放通道锁：" + ch);
                         if (_pending.TryRemove(ch, out var pend) && (DateTime.Now - pend.At).TotalSeconds <= 20)
                         {
+                            lock (Locker) LastAt.Remove(ch);
                             var pn = pend.Nick;
                             var pt = pend.Text;
                             var pd = pend.Dev;
