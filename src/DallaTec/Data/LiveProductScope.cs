@@ -399,7 +399,7 @@ FROM knowledge WHERE COALESCE(enabled,1)=1 AND (COALESCE(product,'')<>'' OR kind
         var r0 = (reply ?? "").Trim();
         if (r0.Length == 0) return r0;
         var scope    = Get(channel);
-        var products = KnownProducts();
+        var products = new List<ProductToken>(KnownProducts());
         if (scope.Length > 0) AddToken(products, scope, scope);
 
         // ① 自相矛盾：否认有货，却又在讲商品事实 → 换安全口径
