@@ -82,9 +82,11 @@ public static class SpeechNumbers
                     continue;
                 }
             }
-            if (!hasFrac && i < t.Length && (t[i] == '%' || t[i] == '％'))
+            if (i < t.Length && (t[i] == '%' || t[i] == '％'))
             {
-                o.Append("百分之").Append(Cardinal(main)); i += 1;
+                o.Append("百分之").Append(Cardinal(main));
+                if (hasFrac) { o.Append('点'); foreach (var fc in frac) o.Append(Dig[fc - '0']); }
+                i += 1;
                 continue;
             }
             if (after.StartsWith('元') || after.StartsWith('块'))
