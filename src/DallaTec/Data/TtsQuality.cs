@@ -40,6 +40,7 @@ namespace DallaTec.Data
             double attemptDf = baseline != null && baseline.DurationFactor > 0 ? baseline.DurationFactor : 1.0;
             string lastPath = "";
             string falseReason = "";
+            TtsSynthOptions next = null;
 
             for (int attempt = 0; attempt <= maxTry; attempt++)
             {
@@ -47,7 +48,7 @@ namespace DallaTec.Data
                     ? (baseline != null && baseline.DurationFactor > 0
                         ? new TtsSynthOptions { DurationFactor = baseline.DurationFactor }
                         : null)
-                    : Tune(attempt, spoken, null, res.Metrics, targetCpm, attemptDf);
+                    : (next ?? Tune(attempt, spoken, null, res.Metrics, targetCpm, attemptDf));
 
                 if (opt?.DurationFactor is double df) attemptDf = df;
                 string path = await SafeSynth(req, opt).ConfigureAwait(false);
@@ -95,7 +96,7 @@ namespace DallaTec.Data
 
                 if (attempt >= maxTry) break;
                 res.Retries++;
-                var next = Tune(attempt + 1, spoken, null, m, targetCpm, attemptDf);
+                next = Tune(attempt + 1, spoken, null, m, targetCpm, attemptDf);
                 attemptDf = next.DurationFactor ?? attemptDf;
                 Log($"[语音质检] {LabelOf(req)} -> 用确定参数重合成：{next}");
                 TryDelete(path);
@@ -103,7 +104,7 @@ namespace DallaTec.Data
 
             // 只有语速超差、其余指标都对时：保留最后一次音频，标记语速偏快后推送，不丢句。
             bool speedOnly = res.Reasons.Count > 0
-                             && res.Reasons.Any(r => (r ?? "").Contains("语速"))
+                             && res.Reasons.All(r => (r ?? "").Contains("语速"))
                              && !res.Reasons.Any(r => (r ?? "").Contains("基频") || (r ?? "").Contains("响度") || (r ?? "").Contains("测量") || (r ?? "").Contains("合成"));
             if (speedOnly && !string.IsNullOrEmpty(lastPath) && File.Exists(lastPath))
             {
