@@ -211,7 +211,9 @@ namespace DallaTec.Data
                 var node_ = FindJson(out var node, out _, out var err);
                 if (!node_) return NoNode(err);
                 using var c = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
-                using var r = Http.PostAsync(node + "/node/learn/voices/label", c).GetAwaiter().GetResult();
+                using var q = Req(HttpMethod.Post, node + "/node/learn/voices/label");
+                q.Content = c;
+                using var r = Http.SendAsync(q).GetAwaiter().GetResult();
                 var dict = AsDict(r.Content.ReadAsStringAsync().GetAwaiter().GetResult());
                 dict["node"] = node; dict["ok"] = r.IsSuccessStatusCode;
                 return dict;
@@ -242,7 +244,9 @@ namespace DallaTec.Data
                                + "&owner=" + Uri.EscapeDataString("总部");
                 using var c = new ByteArrayContent(bytes);
                 c.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("audio/wav");
-                using var r = Http.PostAsync(url, c).GetAwaiter().GetResult();
+                using var q = Req(HttpMethod.Post, url);
+                q.Content = c;
+                using var r = Http.SendAsync(q).GetAwaiter().GetResult();
                 var s = r.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                 var dict = AsDict(s);
                 dict["node"] = node;
