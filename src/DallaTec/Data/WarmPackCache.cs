@@ -228,7 +228,9 @@ public static class WarmPackCache
         var manifest = fetch.Manifest;
         sr.Version = manifest.Version;
 
-        if (requestSince > 0 && manifest.Version <= ledger.Version && manifest.Items.Count == 0)
+        if (requestSince > 0 && manifest.Version <= ledger.Version && manifest.Items.Count == 0
+            && ledger.Items.All(it => ResolveLocalFile(it.Key) is { } f
+                && string.Equals(f.Sha256, it.Sha256, StringComparison.OrdinalIgnoreCase) && f.Bytes == it.Bytes))
         {
             sr.Ok = true;
             sr.Total = ledger.Items.Count;
