@@ -294,6 +294,7 @@ public static class TrainService
         {
             var basis = Path.GetFileNameWithoutExtension(local.Length > 0 ? local : remote);
             if (basis.Length == 0) basis = "voice";
+            if (basis.Length > 20) basis = basis[..20];
             exp = basis + "_" + DateTime.Now.ToString("MMdd_HHmmss");
         }
         var sb = new StringBuilder();
@@ -357,6 +358,7 @@ public static class TrainService
 
         // 换了节点 → 素材在旧节点 → 先重传过去
         if (!string.Equals(node, lastNode, StringComparison.OrdinalIgnoreCase)
+            && string.Equals(src, lastRemote, StringComparison.Ordinal)
             && lastLocal.Length > 0 && File.Exists(lastLocal))
         {
             if (!PostUpload(lastLocal, node, out var r2, out var e2, out _, out _))
