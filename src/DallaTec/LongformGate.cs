@@ -197,7 +197,7 @@ public static class LongformGate
     static string TrimPrice(string t, FrameworkService.LongformSpec lf, string seg, Report r)
     {
         var cap = lf.MaxPriceIn(seg);
-        if (cap <= 0) return t;
+        if (cap < 0) return t;
         var parts = SplitSentences(t);
         var cnt = parts.Select(CountPriceMentions).ToArray();
         var total = cnt.Sum();

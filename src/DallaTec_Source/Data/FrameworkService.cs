@@ -270,7 +270,7 @@ namespace DallaTec.Data
                 sb.Append("· 六段主线顺序固定，不许跳段：").Append(string.Join(" → ", segs)).Append("。\n");
 
             // 长稿 6 段任务书摘要 + 长度区间（逐段完整任务书由 SegmentTaskPrompt 给出）
-            var lf = Longform;
+            var lf = ParseLongform(root);
             if (lf != null && lf.Segments != null && lf.Segments.Count > 0)
                 sb.Append("· 长稿按六段任务书逐段写：每段只干自己那一段的活，别段的事实一个字都不许提；全篇目标 ")
                   .Append(lf.TargetTotalChars).Append(" 字（±").Append((int)(lf.TotalTolerance * 100)).Append("%）。\n");
@@ -856,7 +856,7 @@ namespace DallaTec.Data
 
             /// <summary>该段报价上限（0 = 禁报价）。框架没列的段名退「其他段」的值。</summary>
             public int MaxPriceIn(string segName)
-                => PriceMentions.TryGetValue(segName ?? "", out var n) && n > 0 ? n : PriceMentionsOther;
+                => PriceMentions.TryGetValue(segName ?? "", out var n) ? n : PriceMentionsOther;
         }
 
         public sealed class ScriptArc            // 脚本层
