@@ -172,7 +172,7 @@ public static class AudioProbe
         }
         try
         {
-            System.IO.File.Move(path, newPath, overwrite: true);
+            System.IO.File.Move(path, newPath, overwrite: false);
             return new Fix(newPath, true, fmt, name);
         }
         catch
