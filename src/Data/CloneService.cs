@@ -31,7 +31,7 @@ public static class CloneService
                 var root = doc.RootElement;
                 if (root.TryGetProperty("cloneUrl", out var u) && u.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(u.GetString()))
                     TtsEngine.CloneUrl = u.GetString()!;
-                if (root.TryGetProperty("cloneSpk", out var k) && k.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(k.GetString()) && File.Exists(k.GetString()!))
+                if (root.TryGetProperty("cloneSpk", out var k) && k.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(k.GetString()) && (File.Exists(k.GetString()!) || IsRemote))
                     TtsEngine.CloneSpk = k.GetString()!;
                 if (root.TryGetProperty("targetCpm", out var tc) && tc.ValueKind == JsonValueKind.Number && tc.GetDouble() > 0)
                     TtsEngine.CloneTargetCpm = tc.GetDouble();
