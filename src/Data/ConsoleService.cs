@@ -90,7 +90,8 @@ namespace DallaTec.Data
                 "tiktok" => "livecenter.tiktok.com",
                 _ => "",
             };
-            return host.Length > 0 && (u == host || u == host + "/");
+            var bare = u.Contains("://") ? u.Substring(u.IndexOf("://", StringComparison.Ordinal) + 3) : u;
+            return host.Length > 0 && (bare == host || bare == host + "/");
         }
 
         private static void LoadLoginState()
@@ -587,7 +588,7 @@ namespace DallaTec.Data
                     if (arr.Length == 0) continue;
                     foreach (var m in arr)
                     {
-                        if (m.Seq <= since) continue;
+                        if (OrderKey(m) <= since) continue;
                         rows.Add((kv.Key, m));
                     }
                 }
@@ -597,7 +598,7 @@ namespace DallaTec.Data
             var items = rows.OrderByDescending(r => OrderKey(r.m))
                 .Take(limit)
                 .Reverse()
-                .Select(r => (object)new { i = r.m.Seq, a = r.a, nick = r.m.A, t = r.m.T, at = r.m.At })
+                .Select(r => (object)new { i = OrderKey(r.m), a = r.a, nick = r.m.A, t = r.m.T, at = r.m.At })
                 .ToList();
 
             return new { ok = true, count = rows.Count, since, items };
