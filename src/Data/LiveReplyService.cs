@@ -331,14 +331,15 @@ public static class LiveReplyService
         };
     }
     // ── live_reply_cache ──
-    // reply_cache/rp_<sha1(speak) 前 20 位>.wav 持久化合成好的音频，超过 30 天视为过期。
+    // reply_cache/rp_<sha1(音色 + speak) 前 20 位>.wav 持久化合成好的音频，超过 30 天视为过期。
 
     /// <summary>查回答缓存 + 没命中才调克隆。
     /// 命中时缓存文件直接交给下游推送。</summary>
     private static async Task<TtsEngine.PartsResult> SynthesizeWithCacheAsync(string speak, string tmp, string? spk, string channel, int timeoutSec)
     {
         var dir = Path.Combine(Data.AppDb.DataDir, "reply_cache");
-        var hit = ReplyCacheLookup(dir, speak);
+        var key = string.IsNullOrWhiteSpace(speak) ? speak : (spk ?? "") + "\n" + speak;
+        var hit = ReplyCacheLookup(dir, key);
         if (hit.Length > 0)
         {
             LogService.Info("[问答缓存] 命中，直接播");
@@ -348,7 +349,7 @@ public static class LiveReplyService
         }
         var audio = await TtsEngine.SynthesizePartsAsync(speak, tmp, "clone", spk, null, channel, timeoutSec);
         // 只有单个文件的结果才进缓存，多段散件不缓存。
-        if (audio.Files.Count == 1) ReplyCacheStore(dir, speak, audio.Files[0]);
+        if (audio.Files.Count == 1) ReplyCacheStore(dir, key, audio.Files[0]);
         return audio;
     }
 
