@@ -48,7 +48,7 @@ public static partial class ScoreService
 
     private static object Build(Agg a, int minSamples, int minPlays)
     {
-        var stay = a.Samples > 1 ? a.StaySum / (a.Samples - 1) : (a.Samples == 1 ? a.StaySum : 0);
+        var stay = a.Samples - a.Plays > 0 ? a.StaySum / (a.Samples - a.Plays) : (a.Samples == 1 ? a.StaySum : 0);
         var eCtr = a.Exposure > 0 ? (double)a.Enter / a.Exposure : 0;
         var eAdr = a.Enter > 0 ? (double)a.Interact / a.Enter : 0;
         var eCvr1 = a.Enter > 0 ? (double)a.Orders / a.Enter : 0;
