@@ -168,7 +168,9 @@ namespace DallaTec.Data
                 var nm = Path.GetFileName(d);
                 if (nm.StartsWith(".", StringComparison.Ordinal)
                     || nm.StartsWith("_bak", StringComparison.OrdinalIgnoreCase)) continue;
-                Walk(d, files);
+                try { Walk(d, files); }
+                catch (UnauthorizedAccessException) { /* 进不去的子目录跳过，其余照扫 */ }
+                catch (IOException) { /* 进不去的子目录跳过，其余照扫 */ }
             }
         }
 
@@ -178,7 +180,7 @@ namespace DallaTec.Data
             // ISO BMFF：偏移 4 起 "ftyp"。常见品牌串在偏移 8，用它细分 —— 套壳文件也能分到正确的扩展名
             if (n >= 12 && h[4] == 'f' && h[5] == 't' && h[6] == 'y' && h[7] == 'p')
             {
-                string brand = Ascii(h, 8, 4).Trim();
+                string brand = Ascii(h, 4, 8).Trim();
                 string fmt = brand.Equals("qt", StringComparison.OrdinalIgnoreCase) ? "mov"
                            : brand.StartsWith("3gp", StringComparison.OrdinalIgnoreCase) ||
                              brand.StartsWith("3g2", StringComparison.OrdinalIgnoreCase) ? "3gp"
