@@ -313,7 +313,7 @@ namespace DallaTec.Data
                 }
                 var full = Path.GetFullPath(native);
                 var relToBase = Path.GetRelativePath(baseDir, full);
-                if (relToBase.StartsWith("..", StringComparison.Ordinal) || Path.IsPathRooted(relToBase))
+                if (relToBase == "." || relToBase.StartsWith("..", StringComparison.Ordinal) || Path.IsPathRooted(relToBase))
                     return (root, targetFolder, "", "素材路径越界：" + rel);
                 native = full;
             }
