@@ -48,7 +48,7 @@ public static partial class StudioServer
                 all[prop.Name] = list;
             }
         }
-        catch { }
+        catch (Exception e) { throw new InvalidDataException("媒体账本读取失败：" + MediaRefFile, e); }
         return all;
     }
 
@@ -137,7 +137,7 @@ public static partial class StudioServer
                 try { full = Path.GetFullPath(p); } catch { missing.Add(p); continue; }
                 if (Directory.Exists(full))
                 {
-                    foreach (var f in Directory.EnumerateFiles(full, "*", SearchOption.AllDirectories))
+                    foreach (var f in Directory.EnumerateFiles(full, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
                         if (VideoProbe.IsVideoExt(f) || IsImageExt(f)) files.Add(f);
                 }
                 else if (File.Exists(full)) files.Add(full);
