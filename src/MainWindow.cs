@@ -541,6 +541,7 @@ namespace DallaTec {
                         await Dispatcher.InvokeAsync(ReplaceWebViewControl);
                         _wv2InitRetry = 0;
                         await InitWebViewAsync();
+                        if (WebView.CoreWebView2 == null) continue;
                         try { LogService.Info("界面已自动恢复（第 " + (i + 1) + " 次重试）"); } catch { }
                         return;
                     } catch { }
