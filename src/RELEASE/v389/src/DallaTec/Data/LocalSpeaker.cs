@@ -139,9 +139,9 @@ public static class LocalSpeaker
     {
         try
         {
-            for (var i = start; i <= files.Count; i++)
+            for (var i = start - 1; i < files.Count; i++)
             {
-                if (i < files.Count)
+                if (i >= start)
                 {
                     try { dev?.Dispose(); } catch { }
                     try { cur?.Dispose(); } catch { }
