@@ -432,6 +432,7 @@ public static class TtsEngine
         TtsQuality.TtsSynthOptions? options = null)
     {
         var ret = new PartsResult();
+        text = ComplianceWords.Fix(text);
         var segs = EmotionMarkup.Parse(text);
         if (segs.Count > 1 && (timeoutSec > 0 || OneShotBatch))
         {
@@ -459,7 +460,7 @@ public static class TtsEngine
             var only = segs.Count == 1 ? segs[0] : null;
             var file = only != null && (only.Rate != 0 || only.Volume != 0)
                 ? await SynthesizeSegAsync(only, outputPath, voice, cloneSpk, fallbackVoice, timeoutSec, options)
-                : await SynthesizeAsyncInner(text, outputPath, voice, cloneSpk, fallbackVoice, 0, 0, timeoutSec, null);
+                : await SynthesizeAsyncInner(text, outputPath, voice, cloneSpk, fallbackVoice, 0, 0, timeoutSec, options);
             if (!string.IsNullOrEmpty(file)) ret.Files.Add(file);
             ret.Segments = ret.Files.Count > 0 ? 1 : 0;
             return ret;
