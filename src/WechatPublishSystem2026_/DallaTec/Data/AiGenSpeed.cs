@@ -68,7 +68,7 @@ namespace DallaTec.Data
 
         private static int IntSetting(string key, int def)
         {
-            return int.TryParse(Setting(key, ""), out var v) && v > 0 ? v : def;
+            return int.TryParse(Setting(key, ""), out var v) && v >= 0 ? v : def;
         }
 
         /// <summary>把"决定输出内容"的一切算进 key。</summary>
