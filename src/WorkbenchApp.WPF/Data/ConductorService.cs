@@ -745,36 +745,39 @@ namespace DallaTec.Data
 
         private static void PrepareGroups(IReadOnlyDictionary<int, List<PoolItem>> pool)
         {
-            _groupBag.Clear();
-            _groupOrder.Clear();
-            foreach (var kv in pool)
+            lock (_lk)
             {
-                foreach (var it in kv.Value)
+                _groupBag.Clear();
+                _groupOrder.Clear();
+                foreach (var kv in pool)
                 {
-                    if (string.IsNullOrWhiteSpace(it.Group)) continue;
-                    var name = it.Group.Trim();
-                    if (!_groupBag.TryGetValue(name, out var gl))
+                    foreach (var it in kv.Value)
                     {
-                        gl = new List<PoolItem>();
-                        _groupBag[name] = gl;
+                        if (string.IsNullOrWhiteSpace(it.Group)) continue;
+                        var name = it.Group.Trim();
+                        if (!_groupBag.TryGetValue(name, out var gl))
+                        {
+                            gl = new List<PoolItem>();
+                            _groupBag[name] = gl;
+                        }
+                        gl.Add(it);
+                        if (!_groupOrder.TryGetValue(it.Beat, out var list))
+                        {
+                            list = new List<string>();
+                            _groupOrder[it.Beat] = list;
+                        }
+                        if (!list.Contains(name)) list.Add(name);
                     }
-                    gl.Add(it);
-                    if (!_groupOrder.TryGetValue(it.Beat, out var list))
-                    {
-                        list = new List<string>();
-                        _groupOrder[it.Beat] = list;
-                    }
-                    if (!list.Contains(name)) list.Add(name);
                 }
+                // seq 小的在前；没有 seq 的排最后
+                foreach (var gl in _groupBag.Values)
+                    gl.Sort((x, y) =>
+                    {
+                        var sx = x.Seq <= 0 ? int.MaxValue : x.Seq;
+                        var sy = y.Seq <= 0 ? int.MaxValue : y.Seq;
+                        return sx.CompareTo(sy);
+                    });
             }
-            // seq 小的在前；没有 seq 的排最后
-            foreach (var gl in _groupBag.Values)
-                gl.Sort((x, y) =>
-                {
-                    var sx = x.Seq <= 0 ? int.MaxValue : x.Seq;
-                    var sy = y.Seq <= 0 ? int.MaxValue : y.Seq;
-                    return sx.CompareTo(sy);
-                });
         }
 
         /// <summary>给本拍取一组话术（组内可用的段，按组内顺序）；没有可用组 → null。</summary>
