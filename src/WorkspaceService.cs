@@ -331,7 +331,12 @@ public static class WorkspaceService
 
     private static void AddToZip(ZipArchive zip, string file, string entry)
     {
-        try { zip.CreateEntryFromFile(file, entry, CompressionLevel.Fastest); } catch { }
+        if (!File.Exists(file)) return;   // 列出后又被删掉的临时文件（浏览器缓存等）
+        using var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        var ze = zip.CreateEntry(entry, CompressionLevel.Fastest);
+        ze.LastWriteTime = File.GetLastWriteTime(file);
+        using var es = ze.Open();
+        fs.CopyTo(es);
     }
 
     private static IEnumerable<string> SafeFiles(string dir)
@@ -912,7 +917,7 @@ public static class WorkspaceService
         if (ws == null) return new List<(string, string)>();
         var rowsAll = ws.RowsUsed().ToList();
         if (rowsAll.Count < 2) return new List<(string, string)>();
-        var headers = rowsAll[0].CellsUsed().Select(x => x.GetString().Trim()).ToList();
+        var headers = rowsAll[0].Cells(1, rowsAll[0].LastCellUsed()!.Address.ColumnNumber).Select(x => x.GetString().Trim()).ToList();
         var list = new List<(string, string)>();
         for (var i = 1; i < rowsAll.Count; i++)
         {
