@@ -1019,7 +1019,7 @@ public static class ComputePeers
             {
                 // NAS 中转版：不做局域网扫描；每 15s 探云端算力可达性即可
                 try { LogService.Info("算力入口：NAS 中转 " + RelayBase + "（不做局域网扫描）"); } catch { }
-                while (true)
+                while (!HqDebug)
                 {
                     try { ProbeRelay(); } catch { }
                     try { Thread.Sleep(15000); } catch { }
@@ -1046,6 +1046,12 @@ public static class ComputePeers
             var next = DateTime.UtcNow.AddSeconds(ScanEverySec + Random.Shared.Next(-30, 61));
             while (true)
             {
+                if (!HqDebug)
+                {
+                    try { ProbeRelay(); } catch { }
+                    try { Thread.Sleep(15000); } catch { }
+                    continue;
+                }
                 try { Thread.Sleep(HeartbeatSec * 1000); } catch { }
                 try { Heartbeat(); }
                 catch (Exception ex)
