@@ -856,7 +856,7 @@ public static class ToneGate
         s = string.Concat(Regex.Split(s, "(?<=[，。！？；])")
             .Where(x => Hit(x, Dodge) == null && Hit(x, TimeBound) == null)).Trim();
         if (s.Length < 6) s = "有啥问题到店找门店，店里负责到底。";
-        s = Regex.Replace(s, @"我[一-龥](姐|哥|叔|姨|嫂|婶)", "我");
+        s = Regex.Replace(s, @"我[一-龥](姐|哥|叔|姨|嫂|婶)(?![姐哥妹弟们夫])", "我");
         s = s.Replace("咱我给你", "我给你").Replace("咱我", "我").Replace("我我", "我");
         s = Regex.Replace(s, "，{2,}", "，");
         s = Regex.Replace(s, "。{2,}", "。");
