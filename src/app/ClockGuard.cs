@@ -158,6 +158,7 @@ public static class ClockGuard
         if (!wholeHour) return true;
         var after = idx + good.Length;
         if (after >= text.Length) return true;
-        return !char.IsDigit(text[after]) && text[after] != '半';
+        return !char.IsDigit(text[after]) && text[after] != '半'
+            && !Regex.IsMatch(text.Substring(after), @"^[零一二两三四五六七八九十]+(?:分|[，。！？、\s]|$)");
     }
 }
