@@ -763,6 +763,8 @@ public static class CastScanService
             var loadJson = "{\"type\":\"LOAD\",\"requestId\":2,\"media\":{" +
                            $"\"contentId\":\"{JsonEsc(contentUrl)}\",\"contentType\":\"{contentType}\",\"streamType\":\"BUFFERED\"" +
                            "},\"autoplay\":true,\"currentTime\":0}";
+            if (destination != receiver)
+                ch.Send(sender, destination, "urn:x-cast:com.google.cast.tp.connection", "{\"type\":\"CONNECT\"}");
             ch.Send(sender, destination, "urn:x-cast:com.google.cast.media", loadJson);
             var st = ch.Receive(15000);
             if (string.IsNullOrEmpty(st))
