@@ -409,7 +409,7 @@ public static class VoiceMix
                 enable = s.Trim() == "1" || s.Trim().Equals("true", StringComparison.OrdinalIgnoreCase);
             lock (Locker)
             {
-                if (items != null) Items = items;
+                if (items != null) { Items = items; Bag.Clear(); }
                 if (enable.HasValue) Enabled = enable.Value;
                 Persist();
             }
