@@ -121,6 +121,7 @@ public static partial class StudioServer
                            var v = pp.Value.ValueKind == JsonValueKind.String ? pp.Value.GetString() : pp.Value.ToString();
                            if (!string.IsNullOrWhiteSpace(v)) attrs[pp.Name] = v!;
                        }
+                   if (attrs.Count == 0) attrs = ProductAttrsFromCards(product, productId);
                    // 当下直播的「品牌 / 门店背调」（编辑器送来的那份）
                    JsonElement brandEl = default;
                    void hbs(string label, string key)
@@ -141,7 +142,6 @@ public static partial class StudioServer
                        hbs("售后承诺", "aftersale");
                        hbs("品牌故事", "story");
                    }
-                   if (attrs.Count == 0) attrs = ProductAttrsFromCards(product, productId);
                    AddBrandAttr(attrs, "品牌名", "brand_name");
                    AddBrandAttr(attrs, "一句话定位", "brand_slogan");
                    AddBrandAttr(attrs, "主推品类", "brand_cats");
@@ -343,7 +343,7 @@ public static partial class StudioServer
        if (method == "GET" && path == "/api/studio/script/order")
        {
            var q = ParseQuery(query);
-           var dir = q.TryGetValue("dir", out var dd) && dd.Length > 0 ? dd
+           var dir = IsLoopbackClient(client) && q.TryGetValue("dir", out var dd) && dd.Length > 0 ? dd
                      : Path.Combine(AppDb.DataDir, "audio");
            int limit = q.TryGetValue("limit", out var lim) && int.TryParse(lim, out var ln) ? ln : 800;
            WriteJson(stream, 200, "OK", ScriptOrder.Preview(dir, limit));
