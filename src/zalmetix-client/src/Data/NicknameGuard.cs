@@ -197,10 +197,10 @@ namespace DallaTec.Data
                 slot.Why = reason;
                 return slot;
             }
-            if (IsAllDigits(nick))
+            if (IsAllDigits(StripSuffix(nick)))
             {
                 slot.Kind = "digits";
-                slot.Read = SpacedDigits(TailDigits(nick, DigitTailLen));
+                slot.Read = SpacedDigits(TailDigits(StripSuffix(nick), DigitTailLen));
                 return slot;
             }
             slot.Kind = "text";
@@ -329,8 +329,8 @@ namespace DallaTec.Data
         public static string ForPrompt(string nick, IList<string>? banned = null)
         {
             if (!Callable(nick, banned, out _)) return "";
-            if (IsAllDigits(nick))
-                return SpacedDigits(TailDigits(nick, DigitTailLen)); // e.g. 5 8 9（一个数字一个空格念）
+            if (IsAllDigits(StripSuffix(nick)))
+                return SpacedDigits(TailDigits(StripSuffix(nick), DigitTailLen)); // e.g. 5 8 9（一个数字一个空格念）
             return Readable(nick);
         }
 
@@ -344,9 +344,9 @@ namespace DallaTec.Data
             if (s.Length == 0) return "";
             if (Callable(s, banned, out string reason))
             {
-                if (IsAllDigits(s))
+                if (IsAllDigits(StripSuffix(s)))
                 {
-                    string tail = TailDigits(s, DigitTailLen);
+                    string tail = TailDigits(StripSuffix(s), DigitTailLen);
                     string spaced = SpacedDigits(tail);
                     return "【这一条必须点名】这位观众的名字是一串数字 —— 只念末尾 " + tail.Length + " 位（本次就是这 " + tail.Length
                         + " 位，⛔ 不许念开头、⛔ 不许把这一串数字全念出来）。就照这个写法念（一个数字一个空格）：" + spaced
