@@ -112,10 +112,11 @@ namespace DallaTec.Data
                     if (gen.Count > 0) { aiTexts = gen; _source = "DeepSeek"; }
                 }
                 catch { aiTexts = new List<string>(); _source = "未授权"; }
-                for (int n = work.Count; !force && n < toFill && (n - work.Count) < aiTexts.Count; n++)
+                int baseCount = work.Count;
+                for (int n = baseCount; !force && n < toFill && (n - baseCount) < aiTexts.Count; n++)
                 {
                     int i = exist + 1;
-                    int idx = n - work.Count;   // 第几条AI话术（0-基）
+                    int idx = n - baseCount;   // 第几条AI话术（0-基）
                     work.Add((null, $"{catName}-{i:00}", aiTexts[idx]));
                     exist++;
                 }
@@ -1147,7 +1148,7 @@ namespace DallaTec.Data
                 OutputPath = qcPath,
                 Spk = bound,
                 VoiceKey = TtsQuality.VoiceKey(bound, null),
-                Synth = opt => TtsEngine.SynthesizeOneFileAsync(plan.Spoken, qcPath, voice, bound, BuiltinVoiceForRole(role), null, ProsodyOptions(opt))
+                Synth = opt => TtsEngine.SynthesizeOneFileAsync(spoken, qcPath, voice, bound, BuiltinVoiceForRole(role), null, ProsodyOptions(opt))
             });
             qc.SpokenText = spoken;
             if (!qc.Ok) LogService.Warn($"[韵律] {name} 质检未过：{qc.Detail}");
