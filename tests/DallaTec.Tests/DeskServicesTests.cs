@@ -50,6 +50,10 @@ public class DeskServicesTests
         Assert.Equal(2, r.GetProperty("skipped").GetInt32());
         var rows = TestEnv.J(MetricTargetService.List(A(new { channel = ch }))).GetProperty("rows");
         Assert.Equal(2000, rows.EnumerateArray().Single(x => x.GetProperty("metric").GetString() == "exposure").GetProperty("target").GetDouble());
+        File.WriteAllText(csv, "直播间,日期,指标,目标\n" + ch + ",,曝光,\"3,000\"\n");   // 引号里的千分位逗号不拆列
+        Assert.Equal(1, TestEnv.J(MetricTargetService.Import(A(new { path = csv }))).GetProperty("added").GetInt32());
+        rows = TestEnv.J(MetricTargetService.List(A(new { channel = ch }))).GetProperty("rows");
+        Assert.Equal(3000, rows.EnumerateArray().Single(x => x.GetProperty("metric").GetString() == "exposure").GetProperty("target").GetDouble());
 
         MetricTargetService.ImportClear();
         rows = TestEnv.J(MetricTargetService.List(A(new { channel = ch }))).GetProperty("rows");

@@ -89,6 +89,32 @@ public class GateAndLiveTests
         Poll(ch, dev, 0, "&tag=offline");
     }
 
+    [Fact] // 26 带情绪标记的多段文字整句送合成时，送出去的也是过了违规词替换的文字
+    public void SegmentedSpeechIsCompliant()
+    {
+        var stand = TtsEngine.CloneUrl;
+        LoopbackHttp fwd = null!;
+        fwd = new LoopbackHttp(q =>
+        {
+            string body; lock (fwd.Requests) body = fwd.Requests[^1].body;
+            using var m = new HttpRequestMessage(new HttpMethod(q.HttpMethod), stand + q.Url!.PathAndQuery);
+            if (q.HttpMethod == "POST") m.Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
+            using var r = TestEnv.Http.Send(m);
+            return ((int)r.StatusCode, r.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult(), r.Content.Headers.ContentType?.ToString() ?? "application/octet-stream");
+        });
+        TtsEngine.CloneUrl = fwd.Url.TrimEnd('/');
+        try
+        {
+            var said = TestEnv.J(LiveReplyService.SpeakTextAsync("这批橙子产地直发（开心）大家抢起来", "sc" + U()).GetAwaiter().GetResult());
+            Assert.True(said.GetProperty("ok").GetBoolean(), said.ToString());
+            List<string> texts;
+            lock (fwd.Requests) texts = fwd.Requests.Where(x => x.path == "/tts").Select(x => TestEnv.Json(x.body).GetProperty("text").GetString()!).ToList();
+            Assert.Contains(texts, t => t.Contains("产地直供"));
+            Assert.DoesNotContain(texts, t => t.Contains("直发"));
+        }
+        finally { TtsEngine.CloneUrl = stand; fwd.Dispose(); }
+    }
+
     [Fact] // 28 报时与点人数：没上报人数先说清楚；手机报过指标后念一句推到手机
     public void AnnounceAndOnlineCount()
     {

@@ -243,6 +243,12 @@ public class OutsideServicesTests
         Assert.Contains(cat.GetProperty("items").EnumerateArray(), i => i.GetProperty("key").GetString() == key);
         var (code, _) = TestEnv.Get("/api/studio/warm/file?key=" + Uri.EscapeDataString(key));
         Assert.Equal(200, code);
+
+        // 本机那份丢了：清单没变的增量同步也要把它补回来
+        File.Delete(WarmPackCache.ResolveLocalFile(key)!.FullPath);
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (WarmPackCache.ResolveLocalFile(key) == null && DateTime.UtcNow < until) { TestEnv.Post("/api/studio/warm/prewarm", new { }); Thread.Sleep(300); }
+        Assert.Equal(200, TestEnv.Get("/api/studio/warm/file?key=" + Uri.EscapeDataString(key)).status);
     }
 
     // 49 话术系统：云端写稿排队 → 状态里读到中转存下的成品；参考稿发出去再读回

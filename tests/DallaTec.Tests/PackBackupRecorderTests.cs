@@ -136,6 +136,13 @@ public class PackBackupRecorderTests
         Assert.InRange(r.GetProperty("sec").GetDouble(), 0.9, 1.1);
         var open = J(RecorderService.OpenInScripts(A(new { rel = r.GetProperty("rel").GetString() })));
         Assert.Equal(r.GetProperty("id").GetInt64(), open.GetProperty("id").GetInt64());
+
+        // 录音台里已有同名 .wav：收录另一条起错扩展名的录音时不许盖掉它
+        Directory.CreateDirectory(RecorderService.RecDir);
+        var stem = Path.Combine(RecorderService.RecDir, "dup_" + U());
+        var other = File.ReadAllBytes(Wav(stem + ".wav", 0.6, 0.3));
+        Assert.True(J(RecorderService.AutoIngest(A(new { path = Wav(stem + ".mp3", 1.0, 0.5) }))).GetProperty("ok").GetBoolean());
+        Assert.Equal(other, File.ReadAllBytes(stem + ".wav"));
     }
 
     [Fact] // 静音录音不收

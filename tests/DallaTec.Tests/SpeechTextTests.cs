@@ -12,6 +12,7 @@ public class SpeechTextTests
         var s = SpeechNumbers.Apply("2024-05-01 开播，价格 1,299 元");
         Assert.Contains("二零二四年五月一日", s);
         Assert.DoesNotContain("1,299", s);
+        Assert.Equal("好评率百分之九十八点五", SpeechNumbers.Apply("好评率98.5%"));
     }
 
     [Fact]

@@ -87,6 +87,21 @@ public class TtsBatchTests
         finally { release.Set(); TtsEngine.CloneUrl = stand; hold.Dispose(); }
     }
 
+    [Fact] // 14 灌满：缺的条数由 AI 补写，按顺序一条用一句，不是每条都用第一句
+    public void BatchFillWritesDistinctAiScripts()
+    {
+        TestEnv.Stubs();
+        WaitIdle();
+        long cat = NewCategory("开场先说清楚，这批橙子今天早上刚到。");
+        NoQc(() =>
+        {
+            Assert.True(J(TtsBatch.Start(cat, "主播")).GetProperty("ok").GetBoolean());
+            WaitIdle();
+        });
+        var texts = J(new DataService().ListScripts(cat)).EnumerateArray().Select(x => x.GetProperty("text").GetString()).ToList();
+        Assert.True(texts.Distinct().Count() > 2, string.Join(" | ", texts));   // 不是每条都抄第一句 AI 话术
+    }
+
     [Fact] // 暂停闸：暂停后不开新条，继续后接着做；取消后的任务不能再继续
     public void PauseHoldsUntilResume()
     {
