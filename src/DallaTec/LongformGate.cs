@@ -136,7 +136,7 @@ public static class LongformGate
         return s;
     }
 
-    /// <summary>B-1 段首叹气词去掉（可反复出现），连带去掉其后的逗号、顿号和空格。</summary>
+    /// <summary>段首叹气词去掉（可反复出现），连带去掉其后的逗号、顿号和空格。</summary>
     static string StripOpening(string t, FrameworkService.LongformSpec lf, Report r, string seg)
     {
         var s = t.TrimStart();
@@ -152,7 +152,7 @@ public static class LongformGate
         return s;
     }
 
-    /// <summary>B-3 假采购身份的说法换成「这批货」。</summary>
+    /// <summary>假采购身份的说法换成「这批货」。</summary>
     static string FixIdentity(string t, FrameworkService.LongformSpec lf, Report r, string seg)
     {
         var s = t;
@@ -166,7 +166,7 @@ public static class LongformGate
         return s;
     }
 
-    /// <summary>B-5 万能过渡词用满额度后换一条。换词取自过渡词池，池里用光就用「说回正事」。</summary>
+    /// <summary>万能过渡词用满额度后换一条。换词取自过渡词池，池里用光就用「说回正事」。</summary>
     static string DedupeTransitions(string t, FrameworkService.LongformSpec lf,
         HashSet<string> used, Report r, string seg)
     {
@@ -193,7 +193,7 @@ public static class LongformGate
         return s;
     }
 
-    /// <summary>B-4 报价超出本段上限时，从段尾往前删带报价的句子，删掉的字数不超过段长两成（至少 20 字）。</summary>
+    /// <summary>报价超出本段上限时，从段尾往前删带报价的句子，删掉的字数不超过段长两成（至少 20 字）。</summary>
     static string TrimPrice(string t, FrameworkService.LongformSpec lf, string seg, Report r)
     {
         var cap = lf.MaxPriceIn(seg);
@@ -231,7 +231,7 @@ public static class LongformGate
         // 故意不数「价格」本身：那是定义话题，没有口播价就不是重复
     }
 
-    /// <summary>C-1 称呼收拢：一段里具名称呼种类超过上限时，把出现次数少的换成主称呼。
+    /// <summary>称呼收拢：一段里具名称呼种类超过上限时，把出现次数少的换成主称呼。
     ///   低频称呼换主称呼的风险最小（几乎不出场），高频的不动。</summary>
     static string UnifyCallName(string t, FrameworkService.LongformSpec lf, Report r, string seg)
     {
@@ -266,7 +266,7 @@ public static class LongformGate
         return n;
     }
 
-    /// <summary>C-3 问句够多又没有自答词时，在第一个问句后补一句自答。问句不够就不补，不硬塞。</summary>
+    /// <summary>问句够多又没有自答词时，在第一个问句后补一句自答。问句不够就不补，不硬塞。</summary>
     static string AddSelfAnswer(string t, FrameworkService.LongformSpec lf, Report r, string seg)
     {
         if (lf.SelfAnswerPerQuestions <= 0 || lf.SelfAnswerWords.Count == 0) return t;
@@ -284,7 +284,7 @@ public static class LongformGate
         return t;
     }
 
-    /// <summary>A-4 节律：长句不够时，把相邻两句（各至少 6 字、合计不超过 32 字）并成一个长句。</summary>
+    /// <summary>节律：长句不够时，把相邻两句（各至少 6 字、合计不超过 32 字）并成一个长句。</summary>
     static string FixRhythm(string t, FrameworkService.LongformSpec lf, Report r, string seg)
     {
         if (lf.ShortPer100 <= 0 && lf.LongPer100 <= 0) return t;
@@ -322,7 +322,7 @@ public static class LongformGate
         return n;
     }
 
-    /// <summary>B-7 同一事实在多个段落重复出现超过上限时，删重复的那一句（整句删，不留半句）。</summary>
+    /// <summary>同一事实在多个段落重复出现超过上限时，删重复的那一句（整句删，不留半句）。</summary>
     static void DedupeFacts(List<string> lines, FrameworkService.LongformSpec lf, Report r)
     {
         if (lf.FactRepeatMaxSegments <= 0 || lf.FactKeys.Count == 0) return;

@@ -27,8 +27,8 @@ public static class LiveProductScope
     private const string SrcPrefix = "live_product_src.";   // + 频道 = 上一次写入来源
     private const string AtPrefix = "live_product_at.";     // + 频道 = 上一次写入时间戳(ms)
     private const string VerPrefix = "live_product_ver.";   // + 频道 = 代次(每次成功写入 +1)
-    private const string LegacyMarker = "live_product_legacy_cleaned_v1";  // v0.4.327：历史残留清理只跑一次
-    private const string LegacyBackup = "live_product_legacy_backup_20261020"; // v0.4.327：c1~c4 历史残留的备份 key
+    private const string LegacyMarker = "live_product_legacy_cleaned_v1";  // 历史残留清理只跑一次
+    private const string LegacyBackup = "live_product_legacy_backup_20261020"; // c1~c4 历史残留的备份 key
 
     // ── key / 规范化 ───────────────────────────────────────────
 
@@ -83,7 +83,7 @@ public static class LiveProductScope
         return mainKey ? SrcManual : SrcCard;
     }
 
-    // ── 历史残留清理（v0.4.327，只跑一次）──────────────────────
+    // ── 历史残留清理（只跑一次）──────────────────────
     // live_product.c1~c4 里有值的频道键连同来源 / 时间戳 / 代次整体备份到 LegacyBackup，然后删除这些频道键的行。
     // 主键 live_product 不碰。
     private static void EnsureLegacyCleaned()
@@ -144,7 +144,7 @@ public static class LiveProductScope
 
     // ── 读取（频道优先 + 不足回退主键）───────────────────
 
-    // v0.4.327：频道键若是 live_product.c1 / c2 / c3 / c4 **且没有任何来源**，视作
+    // 频道键若是 live_product.c1 / c2 / c3 / c4 **且没有任何来源**，视作
     // 旧版残留 → 忽略它，回退主键。
     private static string Val(string key)   => (WorkspaceService.GetSetting(key, "") ?? "").Trim();
 
@@ -215,7 +215,7 @@ public static class LiveProductScope
         var src_s         = NormSource(source, mainKey);
         var existing      = Val(k);
         var oldSrc        = SrcOf(k);
-        // 频道键若是无来源的 c1~c4 残留（v0.4.327）
+        // 频道键若是无来源的 c1~c4 残留
         bool scopedMismatch = IsLegacyChannelKey(k) && existing.Length > 0 && oldSrc.Length == 0;
 
         if (!explicitWrite)
@@ -390,7 +390,7 @@ FROM knowledge WHERE COALESCE(enabled,1)=1 AND (COALESCE(product,'')<>'' OR kind
             || r.Contains("不卖这", System.StringComparison.Ordinal)   || r.Contains("没上这", System.StringComparison.Ordinal);
     }
 
-    // ---- Generation-time grounding (v0.4.331) ----------------------------
+    // ---- Generation-time grounding ----------------------------
     // After the model returns we check whether the reply discusses the *wrong product*:
     //   question / reply product ≠ live_product scope → rewrite to a safe line.
     public static string GuardReply(string? question, string? reply, string? channel = "")

@@ -20,7 +20,7 @@ public static partial class StudioServer
         catch { return null; }
     }
 
-    // p86：/console 的「本机缓存」面板——统计各缓存目录的文件数与大小，附数据盘剩余/总空间。
+    // /console 的「本机缓存」面板——统计各缓存目录的文件数与大小，附数据盘剩余/总空间。
     private static object LocalCacheStat()
     {
         var items = new List<object>();
@@ -103,14 +103,14 @@ public static partial class StudioServer
         int port = ResolvePlayerPort(ch);
         if (port <= 0) { WriteJson(stream, 200, "OK", new { ok = false, silent = true, url = "", haName = "no_player" }); return; }
         string url = $"http://127.0.0.1:{port}{playerPath}{(ch.Length > 0 ? "?channel=" + Uri.EscapeDataString(ch) : "")}";
-        if (qs.TryGetValue("a_speaking", out var sp) && sp.Trim().Length > 0)   // p87：first-speak 回灌给播放端
+        if (qs.TryGetValue("a_speaking", out var sp) && sp.Trim().Length > 0)   // first-speak 回灌给播放端
             url += (url.Contains('?') ? "&" : "?") + "a_speaking=" + Uri.EscapeDataString(sp.Trim());
         try
         {
             string j = ProxyHttp.GetStringAsync(url).GetAwaiter().GetResult();
             if (playerPath == "/ambience/now")
             {
-                // p85b：播放端给的音频地址只在它自己的 loopback 上有效，改写成本服务的局域网地址，设备才能直接拉取。
+                // 播放端给的音频地址只在它自己的 loopback 上有效，改写成本服务的局域网地址，设备才能直接拉取。
                 var node = System.Text.Json.Nodes.JsonNode.Parse(j);
                 if (node is System.Text.Json.Nodes.JsonObject jo)
                 {
@@ -187,10 +187,10 @@ public static partial class StudioServer
             Id = id,
             Url = url ?? $"http://{LocalIp()}:{_port}/api/studio/audio/{Uri.EscapeDataString(id)}",
             Channel = ResolveChannel(channel),
-            TargetDev = (targetDev ?? "").Trim(),   // p74-H：支持指定设备
+            TargetDev = (targetDev ?? "").Trim(),   // 支持指定设备
             Track = (track ?? "").Trim(),
-            Nick = SpokenNick(nick),                // p76：候选人点名
-            Question = (question ?? "").Trim(),     // p76：题干原文
+            Nick = SpokenNick(nick),                // 候选人点名
+            Question = (question ?? "").Trim(),     // 题干原文
             Beat = kind == "play" ? BeatOfId(id) : 0,
         };
         ControlQueue.Enqueue(item);
@@ -198,7 +198,7 @@ public static partial class StudioServer
         return true;
     }
 
-    // p83：台词里的候选人名先经 NicknameGuard.ForPrompt 转成可读形式；为空或出错时用原输入。
+    // 台词里的候选人名先经 NicknameGuard.ForPrompt 转成可读形式；为空或出错时用原输入。
     public static string SpokenNick(string nick)
     {
         var raw = (nick ?? "").Trim();
@@ -207,7 +207,7 @@ public static partial class StudioServer
         catch { return raw; }
     }
 
-    // p83-f：纯英文名只保留前 3 个字母；含其他字符的名字原样返回。
+    // 纯英文名只保留前 3 个字母；含其他字符的名字原样返回。
     public static string EnglishNameCut(string nick)
     {
         var raw = (nick ?? "").Trim();
@@ -223,7 +223,7 @@ public static partial class StudioServer
     // 推送的临时音频存放目录。
     private static string TempAudioDir => Path.Combine(AppDb.DataDir, "studio_tmp_audio");
 
-    // p74-X：pad 是纯振动指令，按目标通道/设备入队。
+    // pad 是纯振动指令，按目标通道/设备入队。
     public static object PushPad(string channel, string device = "")
     {
         try
@@ -287,7 +287,7 @@ public static partial class StudioServer
                 if (dev.Length == 0) dev = ch;
                 ch = "";
             }
-            var (rk, mdev) = ResolveTarget(ch, dev);           // p74-V
+            var (rk, mdev) = ResolveTarget(ch, dev);
             if (rk == ResolveKind.Miss && ShouldDropUnresolved() && dev.Length == 0)
             {
                 Interlocked.Increment(ref _droppedPushes);
@@ -302,12 +302,12 @@ public static partial class StudioServer
                 Id = id,
                 Url = url,
                 Channel = mdev,
-                TargetDev = dev,                                       // p74-H：指定设备播放
+                TargetDev = dev,                                       // 指定设备播放
                 Track = (track ?? "").Trim(),
-                Nick = SpokenNick(nick),                               // p76：候选人点名
-                Question = (question ?? "").Trim(),                   // p76：题干原文
-                Visual = (visual ?? "").Trim(),                        // p71b：视觉层（JSON）
-                Beat = beat,                                           // p84b-V1：伴读节拍
+                Nick = SpokenNick(nick),                               // 候选人点名
+                Question = (question ?? "").Trim(),                   // 题干原文
+                Visual = (visual ?? "").Trim(),                        // 视觉层（JSON）
+                Beat = beat,                                           // 伴读节拍
             };
             ControlQueue.Enqueue(item);
             PruneControlQueue();
