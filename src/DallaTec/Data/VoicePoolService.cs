@@ -208,8 +208,8 @@ namespace DallaTec.Data
                 if (gender != null) body["gender"] = gender;
                 if (state != null) body["state"] = state;
                 if (body.Count == 0) return new { ok = false, error = "没说要改什么" };
-                var node_ = FindJson(out var node, out _, out var err);
-                if (!node_) return NoNode(err);
+                var found = FindJson(out var node, out _, out var err);
+                if (!found) return NoNode(err);
                 using var c = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
                 using var q = Req(HttpMethod.Post, node + "/node/learn/voices/label");
                 q.Content = c;
