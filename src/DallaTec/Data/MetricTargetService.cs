@@ -186,7 +186,7 @@ SELECT id FROM metric_targets WHERE channel=$c AND slot=$s AND metric=$m;";
         else
         {
             foreach (var line in File.ReadAllLines(path, Encoding.UTF8).Where(l => l.Trim().Length > 0))
-                table.Add(SplitCsv(line));
+                table.Add(StoreService.SplitCsvLine(line).Select(c => c.Trim()).ToList());
         }
         if (table.Count < 2) return new();
         var head = table[0].Select(h => Heads.TryGetValue(h.Trim().TrimStart('\uFEFF'), out var f) ? f : "").ToList();
@@ -195,27 +195,6 @@ SELECT id FROM metric_targets WHERE channel=$c AND slot=$s AND metric=$m;";
             var i = head.IndexOf(k);
             return i >= 0 && i < cells.Count ? cells[i] : "";
         })).ToList();
-    }
-
-    // 按逗号拆一行 CSV；引号内的逗号不拆，"" 视为一个引号
-    private static List<string> SplitCsv(string line)
-    {
-        var cells = new List<string>();
-        var sb = new StringBuilder();
-        var quoted = false;
-        for (int i = 0; i < line.Length; i++)
-        {
-            var ch = line[i];
-            if (ch == '"')
-            {
-                if (quoted && i + 1 < line.Length && line[i + 1] == '"') { sb.Append('"'); i++; }
-                else quoted = !quoted;
-            }
-            else if (ch == ',' && !quoted) { cells.Add(sb.ToString().Trim()); sb.Clear(); }
-            else sb.Append(ch);
-        }
-        cells.Add(sb.ToString().Trim());
-        return cells;
     }
 
     /// 「VP」配置：页面给的整块 JSON 原样存进设置 vp_config。

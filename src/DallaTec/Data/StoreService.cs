@@ -332,7 +332,7 @@ public static class StoreService
         return HeadMap.TryGetValue(k, out var v) ? v : "";
     }
 
-    private static List<string> SplitCsvLine(string line)
+    internal static List<string> SplitCsvLine(string line)
     {
         var outList = new List<string>();
         var sb = new StringBuilder();
