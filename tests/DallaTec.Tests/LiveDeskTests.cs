@@ -88,6 +88,17 @@ public class LiveDeskTests
         var row = TestEnv.J(DanmuLearnService.List(A(new { limit = 50 }))).GetProperty("list").EnumerateArray().First(x => x.GetProperty("text").GetString() == q);
         Assert.Equal("learned", row.GetProperty("status").GetString());
         Assert.Contains(q, S(WorkspaceService.KnowledgeSearch(q, "quick")));
+
+        // 模型回了解析不了的 JSON：报错，这批也不再留在待学里（否则每分钟把同一批再发一次）
+        var bad = "这个能放几天" + Guid.NewGuid().ToString("N")[..4];
+        DanmuLearnService.Ingest("测试台", "小李", bad);
+        var baseUrl = WorkspaceService.GetSetting("deepseek_base_url", "");
+        using var model = new LoopbackHttp(_ => (200, System.Text.Encoding.UTF8.GetBytes("{\"choices\":[{\"message\":{\"content\":\"[D1 问保质期]\"}}]}"), "application/json"));
+        WorkspaceService.SetSetting("deepseek_base_url", model.Url.TrimEnd('/'));
+        try { Assert.False(Ok(DanmuLearnService.LearnOnceAsync().GetAwaiter().GetResult())); }
+        finally { WorkspaceService.SetSetting("deepseek_base_url", baseUrl); }
+        row = TestEnv.J(DanmuLearnService.List(A(new { limit = 50 }))).GetProperty("list").EnumerateArray().First(x => x.GetProperty("text").GetString() == bad);
+        Assert.NotEqual("raw", row.GetProperty("status").GetString());
     }
 
     [Fact] // 41 防护灯与节奏档位

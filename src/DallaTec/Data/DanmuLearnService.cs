@@ -359,6 +359,7 @@ namespace DallaTec.Data
 
             int learned = 0, dup = 0, empty = 0;
             var decisions = new Dictionary<long, (string Type, string Answer)>();
+            string? parseError = null;
             try
             {
                 var root = JsonDocument.Parse(ExtractJsonArray(content)).RootElement;
@@ -387,10 +388,10 @@ namespace DallaTec.Data
                             }
                         }
                     }
-                    foreach (var b in batch) if (!decisions.ContainsKey(b.Id)) decisions[b.Id] = ("dup", "");
                 }
             }
-            catch { }
+            catch (Exception ex) { parseError = "AI 返回格式无法解析：" + ex.Message; }
+            foreach (var b in batch) if (!decisions.ContainsKey(b.Id)) decisions[b.Id] = ("dup", "");
 
             using (var db = AppDb.Open())
             {
@@ -403,6 +404,7 @@ namespace DallaTec.Data
                     c.Parameters.AddWithValue("$id", kv.Key); c.ExecuteNonQuery();
                 }
             }
+            if (parseError != null) return new { ok = false, error = parseError, learned, dup, empty, processed = batch.Count };
             return new { ok = true, learned, dup, empty, processed = batch.Count };
         }
 
