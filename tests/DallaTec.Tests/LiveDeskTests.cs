@@ -99,6 +99,23 @@ public class LiveDeskTests
         finally { WorkspaceService.SetSetting("deepseek_base_url", baseUrl); }
         row = TestEnv.J(DanmuLearnService.List(A(new { limit = 50 }))).GetProperty("list").EnumerateArray().First(x => x.GetProperty("text").GetString() == bad);
         Assert.NotEqual("raw", row.GetProperty("status").GetString());
+
+        // 模型比定时周期还慢：上一批没学完，定时器再到点也不把同一批再发一次
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        DanmuLearnService.Ingest("测试台", "小张", "这个怎么保存" + tag);
+        using var sent = new ManualResetEventSlim();
+        using var gate = new ManualResetEventSlim();
+        using var slow = new LoopbackHttp(_ => { sent.Set(); gate.Wait(5000); return (200, System.Text.Encoding.UTF8.GetBytes("{\"choices\":[{\"message\":{\"content\":\"[{\\\"no\\\":\\\"D1\\\",\\\"duplicate\\\":true}]\"}}]}"), "application/json"); });
+        var timer = (Timer)typeof(DanmuLearnService).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        WorkspaceService.SetSetting("deepseek_base_url", slow.Url.TrimEnd('/'));
+        try
+        {
+            timer.Change(0, Timeout.Infinite); Assert.True(sent.Wait(5000));
+            timer.Change(0, Timeout.Infinite); Thread.Sleep(1000);
+            gate.Set(); Thread.Sleep(1000);
+        }
+        finally { timer.Change(TimeSpan.FromSeconds(40), TimeSpan.FromSeconds(60)); WorkspaceService.SetSetting("deepseek_base_url", baseUrl); }
+        lock (slow.Requests) Assert.Single(slow.Requests, x => x.body.Contains(tag));
     }
 
     [Fact] // 41 防护灯与节奏档位

@@ -17,7 +17,7 @@ namespace DallaTec.Data
     public static class DanmuLearnService
     {
         static readonly object Locker = new object();
-        static Timer? _timer; static int _llmBusy;
+        static Timer? _timer; static int _llmBusy, _learnBusy;
         static readonly Random Rnd = new Random();
         static readonly Dictionary<string, DateTime> LastReply = new Dictionary<string, DateTime>();
 
@@ -38,7 +38,7 @@ namespace DallaTec.Data
         public static void EnsureTimer()
         {
             if (_timer != null) return;
-            lock (Locker) { if (_timer != null) return; _timer = new Timer(_ => { if (LearnEnabled()) _ = Task.Run(LearnOnceAsync); }, null, TimeSpan.FromSeconds(40), TimeSpan.FromSeconds(60)); }
+            lock (Locker) { if (_timer != null) return; _timer = new Timer(_ => { if (LearnEnabled() && Interlocked.Exchange(ref _learnBusy, 1) == 0) _ = Task.Run(async () => { try { await LearnOnceAsync(); } finally { Interlocked.Exchange(ref _learnBusy, 0); } }); }, null, TimeSpan.FromSeconds(40), TimeSpan.FromSeconds(60)); }
         }
 
         /// <summary>实时收到一条弹幕：入库(raw)，触发后台学习 + 可选自动回复。</summary>
